@@ -1,0 +1,2 @@
+namespace Reminder.Core;
+public static class Paths{public static string Data=>Environment.GetEnvironmentVariable("CODEX_REMINDER_DATA")??(OperatingSystem.IsWindows()?Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CodexReminder"):Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".local","share","codex-reminder"));public static string CodexHome=>Environment.GetEnvironmentVariable("CODEX_HOME")??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".codex");}

@@ -1,0 +1,8 @@
+namespace Reminder.Ui.Components;
+
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}
