@@ -93,6 +93,8 @@ public sealed class HubCommandExecutor
         ledger = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))!.AsObject() : new JsonObject();
     }
 
+    public Task<JsonObject> Execute(JsonObject op, CancellationToken token) => throw new NotImplementedException("SKELETON");
+
     private static JsonObject Unknown() => new() { ["outcome"]="unknown", ["message"]="来源电脑未确认结果，持续核对原会话；不会自动重发" };
 
     private void Save(string id, JsonObject result)

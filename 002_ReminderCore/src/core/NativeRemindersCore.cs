@@ -87,6 +87,8 @@ public sealed class NativeReminderManager : IDisposable
         }
     }
 
+    public void UpdateTasks(IEnumerable<JsonObject> tasks) => throw new NotImplementedException("SKELETON");
+
     public async Task Poll(CancellationToken token = default)
     {
         if (disposed) return;
@@ -134,7 +136,7 @@ public sealed class NativeReminderManager : IDisposable
                         NativeSyncConnection.Connect(directory, stop.Token,
                             thread, _ => Current(thread, entry.Scope)));
                     entry.Client.BindReminderObserver(view => store.ObserveReminder(
-                        Current(thread, entry.Scope), view));
+                        Current(thread, entry.Scope), view, true));
                     entry.Client.Start();
                     await entry.Client.Initialize(stop.Token);
                     await entry.Client.DiscoverOwner(stop.Token);

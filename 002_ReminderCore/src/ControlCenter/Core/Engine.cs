@@ -100,7 +100,7 @@ public sealed class Engine : ITaskWorkspace, IDisposable
 
     public JsonObject PrepareUpdate()
     {
-        var blocker = UpdateTrust.ApplyBlocker(Snapshot(), includeTasks: true, includeMessages: true);
+        var blocker = UpdateTrust.ApplyBlocker(Snapshot(), connected: true, hidden: true, bridgeConnected: false);
         if (blocker is not null) return new() { ["ready"] = false, ["reason"] = blocker };
         var path = Path.Combine(DataDir, "backups", "before-update-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ".sqlite3");
         Store.Backup(path);
@@ -192,7 +192,7 @@ public sealed class Engine : ITaskWorkspace, IDisposable
         var source = Source.Snapshot();
         foreach (var (key, value) in source)
             snapshot[key] = value?.DeepClone();
-        snapshot["message_deliveries"] = JsonHelper.Array(Store.MessageRecords(includeArchived: false));
+        snapshot["message_deliveries"] = JsonHelper.Array(Store.MessageRecords());
         var eligible = Eligible(source);
         snapshot["events"] = JsonHelper.Array(snapshot["events"].AsArray().OfType<JsonObject>().Where(eligible));
         var eventIds = snapshot["events"].AsArray().Select(e => JsonHelper.GetString(e, "id")).ToHashSet();

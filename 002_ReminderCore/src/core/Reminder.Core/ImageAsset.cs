@@ -14,6 +14,24 @@ public sealed class ImageStore
     readonly Dictionary<string,ImageAsset> byId=new();
     long cachedBytes;
     public ImageAsset? Get(string id){lock(gate)return byId.GetValueOrDefault(id);}
+    public string? Register(string source,string? directory)
+    {
+        byte[]? bytes;string key;
+        try{bytes=Read(source,directory,out key);}catch(Exception e)when(e is IOException or UnauthorizedAccessException or ArgumentException or FormatException or NotSupportedException){return null;}
+        if(bytes==null||Mime(bytes)is not{} mime)return null;
+        lock(gate)
+        {
+            if(bySource.TryGetValue(key,out var cached))return "/media/image/"+cached.Source;
+            while(cachedBytes+bytes.Length>MaximumBytes*4&&bySource.Count>0)
+            {
+                var (oldKey,(oldId,oldAsset))=bySource.First();
+                bySource.Remove(oldKey);byId.Remove(oldId);cachedBytes-=oldAsset.Bytes.Length;
+            }
+            var id=Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
+            var asset=new ImageAsset(bytes,mime);bySource[key]=(id,asset);byId[id]=asset;cachedBytes+=bytes.Length;
+            return "/media/image/"+id;
+        }
+    }
     byte[]? Read(string source,string? directory,out string key)
     {
         key="";

@@ -52,6 +52,8 @@ public sealed class CodexSource
   else return null;
   return result;
  }
+ public List<JsonObject>? Poll(JsonObject settings)=>throw new NotImplementedException("SKELETON");
+ public JsonObject Detail(string id,string? cursor=null)=>throw new NotImplementedException("SKELETON");
  public long MessageBaseline(string thread)
  {
   if(!Guid.TryParseExact(thread,"D",out _))throw new ArgumentException("无效的原会话 ID");

@@ -59,7 +59,7 @@ public class Program
     app.UseAntiforgery();
     app.MapStaticAssets();
     app.MapGet("/app.css", () => Results.Redirect("/_content/Reminder.Ui/app.css"));
-    app.MapGet("/api/health", () => new { ok = true, name = "codex-reminder", version = "0.9.4", backend = "C#", stable_hub = true, protocol = 1 });
+    app.MapGet("/api/health", () => new { ok = true, name = "codex-reminder", version = "0.9.4", backend = "C#", stable_hub = true, protocol = 1, desktop_shell = 1 });
     app.MapGet("/api/state", (Engine e) => e.Snapshot());
     app.MapPost("/api/updates/status", (Engine e, JsonObject body) => { e.UpdateStatus(body); return new { ok = true }; });
     app.MapPost("/api/updates/{action}", (Engine e, string action) =>

@@ -104,6 +104,8 @@ public sealed class NativeControlService : IDisposable
         SetState(current);
     }
 
+    public Task Poll(CancellationToken token) => throw new NotImplementedException("SKELETON");
+
     public JsonObject Snapshot(string thread){
         if(thread!=threadId)return Offline("连接会话不匹配，请重新打开原会话");
         lock(sync){

@@ -37,6 +37,8 @@ public sealed class DesktopBridgeClient : IDisposable
 
     private static JsonObject Unavailable(string reason) => new() { ["ready"] = false, ["experimental"] = true, ["reason"] = reason, ["pending"] = new JsonArray() };
 
+    public JsonObject Snapshot(string thread) => throw new NotImplementedException("SKELETON");
+
     private (Uri endpoint, string token) Configuration()
     {
         var path = Path.Combine(fc, "experimental-bridge", "connection.json");
