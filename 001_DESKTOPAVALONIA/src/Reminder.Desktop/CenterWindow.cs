@@ -67,6 +67,20 @@ public sealed class CenterWindow:Window
         void Add(Control c,int column){Grid.SetColumn(c,column);title.Children.Add(c);}
     }
 
+    public event Action? ConnectionRequested{add=>OpenConnectionSettings+=value;remove=>OpenConnectionSettings-=value;}
+    public event Action<string>? ServiceChanged{add=>client.Command+=value;remove=>client.Command-=value;}
+    public event Action? IdleChanged,CheckUpdatesRequested;
+    public event Action<string>? ModeChanged;
+    public Action? MinimizeToTray{get=>HideRequested;set=>HideRequested=value;}
+    public EventHandler? TrayClickHandler;
+    public CenterWindow(LocalClient client,Func<Task> snoozeAll):this(client)
+    {
+        titleDragRegion.ContextMenu=new ContextMenu{ItemsSource=new[]{Item("全部稍后",()=>_=snoozeAll()),Item("电脑值守",()=>ModeChanged?.Invoke("attended")),Item("我已离开",()=>ModeChanged?.Invoke("away")),Item("自动判断",()=>ModeChanged?.Invoke("auto")),Item("检查更新",()=>CheckUpdatesRequested?.Invoke())}};
+        PropertyChanged+=(_,e)=>{if(e.Property==IsVisibleProperty)IdleChanged?.Invoke();};
+        static MenuItem Item(string header,Action action){var item=new MenuItem{Header=header};item.Click+=(_,_)=>action();return item;}
+    }
+    public void ShowConnection(){RestoreFromTray();OpenConnectionSettings?.Invoke();}
+
     public void CloseToTray()
     {
         if(HideRequested is not null)HideRequested();

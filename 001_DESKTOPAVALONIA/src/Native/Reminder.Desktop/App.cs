@@ -108,13 +108,13 @@ public class App : Avalonia.Application
             return;
         }
         var review = desktop.Args?.Contains("--design-review") ?? false;
-        instance = new("Local\\REMINDER_" + Paths.Key);
+        instance = new(false, "Local\\REMINDER_" + Paths.Key);
         if (!review && !instance.WaitOne(0))
         {
             _ = ShowExisting(desktop);
             return;
         }
-        client = new LocalClient();
+        client = new LocalClient(review);
         var center = new CenterWindow(client, async () =>
         {
             try
@@ -126,7 +126,7 @@ public class App : Avalonia.Application
         }) { AllowClose = false, Icon = CreateIcon() };
         var reminder = new ReminderWindow(client) { AllowClose = false, IsPassive = true };
         var connectionWindow = null as ConnectionWindow;
-        var updates = new DesktopUpdates(Dispatcher.UIThread);
+        var updates = new DesktopUpdates(client, () => !center.IsVisible);
         void OpenConnectionWindow()
         {
             if (connectionWindow is not null) { connectionWindow.Activate(); return; }
@@ -201,6 +201,7 @@ public class App : Avalonia.Application
         Add("退出", async () => await ExitAsync());
         tray = new TrayIcon { Icon = CreateIcon(), ToolTipText = "REMINDER 3.0", Menu = menu, IsVisible = !review };
         center.TrayClickHandler = (_, _) => center.RestoreFromTray();
+        tray.Clicked += center.TrayClickHandler;
         center.MinimizeToTray = () =>
         {
             if (tray.NativeMenuExporter is not null)
@@ -232,6 +233,7 @@ public class App : Avalonia.Application
                 await box.ShowDialog(center);
             }
             timer.Start();
+            if (desktop.Args?.Contains("--verify-drag") ?? false) dragVerification = DragVerification.Start(center);
             if (review) reminder.ShowPassive();
             if (desktop.Args?.Contains("--smoke-tray") ?? false)
             {
