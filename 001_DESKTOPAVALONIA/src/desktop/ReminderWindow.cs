@@ -10,6 +10,7 @@ public sealed class ReminderWindow : Window
 {
     private readonly LocalClient client;
     private readonly StackPanel list = UI.Stack(12);
+    private int lastDue, lastActive;
     public bool AllowClose;
     public bool IsPassive { get => Topmost; set => Topmost = value; }
     public int PassiveShowCount { get; private set; }
@@ -25,7 +26,10 @@ public sealed class ReminderWindow : Window
         client.Updated += state =>
         {
             Render(state);
-            if (IsVisible && !client.Active.Any(e => J.N(e, "snoozed_until") <= J.Now)) Hide();
+            var active = client.Active;
+            var due = active.Count(e => J.N(e, "snoozed_until") <= J.Now);
+            if (IsVisible && due == 0 && (lastDue > 0 || active.Count < lastActive)) Hide();
+            (lastDue, lastActive) = (due, active.Count);
         };
         Closing += (_, e) =>
         {
@@ -62,7 +66,7 @@ public sealed class ReminderWindow : Window
         var focused = foreground?.FocusManager?.GetFocusedElement();
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         if (screen is not null)
-            Position = new PixelPoint(screen.WorkingArea.Right - (int)((Width + 16) * screen.Scaling), screen.WorkingArea.Bottom - (int)((Height + 16) * screen.Scaling));
+            Position = new PixelPoint(screen.WorkingArea.Right - (int)((Width + 16) * screen.Scaling), screen.WorkingArea.Bottom - (int)((Height + 48) * screen.Scaling));
         if (!IsVisible) Show();
         PassiveShowCount++;
         LastPassiveShowPreservedFocus = !IsActive && (foreground is null || foreground.IsActive);

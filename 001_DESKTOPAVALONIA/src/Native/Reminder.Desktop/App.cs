@@ -45,7 +45,7 @@ public class App : Avalonia.Application
     {
         try
         {
-            await client.Call("/api/client/open", new JsonObject());
+            await new LocalClient(false).Call("/api/client/open", new JsonObject());
         }
         catch {}
         desktop.Shutdown();
@@ -252,6 +252,7 @@ public class App : Avalonia.Application
             client.Dispose();
             instance?.Dispose();
         };
+        desktop.MainWindow = center;
         base.OnFrameworkInitializationCompleted();
     }
 }

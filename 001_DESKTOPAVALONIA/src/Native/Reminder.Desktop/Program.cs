@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using System;
 using System.Linq;
 using Velopack;
@@ -16,7 +17,7 @@ public static class Program
             UpdateSmoke.Run(args).GetAwaiter().GetResult();
             return Environment.ExitCode;
         }
-        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
     }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
