@@ -52,8 +52,34 @@ public sealed class CodexSource
   else return null;
   return result;
  }
- public List<JsonObject>? Poll(JsonObject settings)=>throw new NotImplementedException("SKELETON");
- public JsonObject Detail(string id,string? cursor=null)=>throw new NotImplementedException("SKELETON");
+ public List<JsonObject>? Poll(JsonObject settings)
+ {
+  try
+  {
+   using var state=Open("state_5.sqlite");using var db=Open("thread_history_1.sqlite");var source=SourceKey;var list=new List<JsonObject>();
+   foreach(var row in Store.Query(state,"SELECT id,title,cwd,updated_at,created_at,creator_account_id FROM threads WHERE archived=0 AND thread_source IN ('user','agent_created_thread','realtime_voice') ORDER BY updated_at DESC LIMIT 200"))
+   {
+    var id=JsonHelper.GetString(row,"id");var creator=JsonHelper.GetString(row,"creator_account_id");var turn=Store.Query(db,"SELECT turn_id,status,started_at FROM thread_turns WHERE thread_id=$0 ORDER BY rollout_ordinal DESC LIMIT 1",id).FirstOrDefault();
+    string Text(string type,string order){var item=Store.Query(db,$"SELECT item_json FROM thread_items WHERE thread_id=$0 AND item_type=$1 ORDER BY rollout_ordinal {order} LIMIT 1",id,type).FirstOrDefault();try{return JsonHelper.Clean(item!=null&&JsonNode.Parse(JsonHelper.GetString(item,"item_json"))is{} node?JsonHelper.GetString(ViewItem(node,0,""),"text"):"",300);}catch(JsonException){return "";}}
+    var turnId=JsonHelper.GetString(turn,"turn_id");var waiting=JsonHelper.GetString(turn,"status")=="inProgress"?Waiting(db,id,turnId):null;var brief=Text("userMessage","ASC");string account;lock(sync)account=JsonHelper.GetString(aliases,creator,JsonHelper.GetString(settings,"account_label"));
+    list.Add(new(){["id"]=id,["title"]=JsonHelper.Clean(JsonHelper.GetString(row,"title")is{Length:>0}title?title:brief,160),["machine"]=JsonHelper.GetString(settings,"machine_name"),["account"]=account,["source_key"]=source,["account_key"]=creator==""?"":NativeConversationAccess.Key(source+":"+creator),["project"]=JsonHelper.Clean(JsonHelper.GetString(row,"cwd").Replace('\\','/').TrimEnd('/').Split('/').Last(),120),["brief"]=brief,["preview"]=Text("agentMessage","DESC"),
+     ["status"]=JsonHelper.GetString(turn,"status")switch{"inProgress"=>waiting==null?"running":"waiting",var s when s is"completed"or"failed"or"interrupted"=>s,_=>"unknown"},["turn_id"]=turnId,["started_at"]=JsonHelper.GetNumber(turn,"started_at",JsonHelper.GetNumber(row,"created_at")),["updated_at"]=JsonHelper.GetNumber(row,"updated_at"),["waiting"]=waiting,["capabilities"]=new JsonObject{["send"]=Control.CanSend(id)}});
+   }
+   lock(sync){tasks=list;health["available"]=true;health["last_sync_at"]=JsonHelper.Now;health.Remove("reason");}
+   return list;
+  }
+  catch(SqliteException){lock(sync){health["available"]=false;health["reason"]=File.Exists(Path.Combine(homePath,"state_5.sqlite"))&&File.Exists(Path.Combine(homePath,"thread_history_1.sqlite"))?"Codex 本地记录暂不可读":"未找到 Codex 本地记录";}return null;}
+ }
+ public JsonObject Detail(string id,string? cursor=null)
+ {
+  if(!Guid.TryParseExact(id,"D",out _))throw new ArgumentException("会话编号无效");long below=long.MaxValue;if(cursor!=null&&!long.TryParse(cursor,out below))throw new ArgumentException("无效的分页位置");
+  string cwd;using(var state=Open("state_5.sqlite"))cwd=JsonHelper.GetString(Store.Query(state,"SELECT cwd FROM threads WHERE id=$0 AND archived=0 AND thread_source IN ('user','agent_created_thread','realtime_voice')",id).SingleOrDefault()??throw new KeyNotFoundException(),"cwd");
+  using var db=Open("thread_history_1.sqlite");var rows=Store.Query(db,$"SELECT turn_id,item_json,rollout_ordinal FROM thread_items WHERE thread_id=$0 AND item_type IN ('{string.Join("','",Visible)}') AND rollout_ordinal<$1 ORDER BY rollout_ordinal DESC LIMIT 61",id,below);var items=new JsonArray();
+  foreach(var row in rows.Take(60).Reverse())
+  {try{if(JsonNode.Parse(JsonHelper.GetString(row,"item_json"))is{} node&&ViewItem(node,JsonHelper.GetNumber(row,"rollout_ordinal"),JsonHelper.GetString(row,"turn_id"))is{} item){RichContent.Decorate(item,Images,cwd);items.Add(item);}}catch(JsonException){}}
+  JsonNode? task;lock(sync)task=tasks.FirstOrDefault(t=>JsonHelper.GetString(t,"id")==id)?.DeepClone();
+  return new(){["task"]=task,["items"]=items,["next_cursor"]=rows.Count>60?JsonHelper.GetString(rows[59],"rollout_ordinal"):null};
+ }
  public long MessageBaseline(string thread)
  {
   if(!Guid.TryParseExact(thread,"D",out _))throw new ArgumentException("无效的原会话 ID");
