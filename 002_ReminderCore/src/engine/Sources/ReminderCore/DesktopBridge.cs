@@ -37,9 +37,16 @@ public sealed class DesktopBridgeClient : IDisposable
 
     private static JsonObject Unavailable(string reason) => new() { ["ready"] = false, ["experimental"] = true, ["reason"] = reason, ["pending"] = new JsonArray() };
 
-    public JsonObject Snapshot(string thread) => throw new NotImplementedException("SKELETON");
+    public JsonObject Snapshot(string thread)
+    {
+        if (thread != TestThread) return Unavailable("此会话未接入实验桥接；请在 Codex 中回答、审批或中止");
+        lock (sync)
+            return JsonHelper.GetBool(state, "ready") && JsonHelper.Now - observed > 5
+                ? Unavailable("桥接状态已过期；等待重新读取原会话")
+                : (JsonObject)state.DeepClone();
+    }
 
-    private (Uri endpoint, string token) Configuration()
+    internal (Uri endpoint, string token) Configuration()
     {
         var path = Path.Combine(fc, "experimental-bridge", "connection.json");
         UpdateTrust.RejectLinks(path);
@@ -50,7 +57,7 @@ public sealed class DesktopBridgeClient : IDisposable
         return (new($"http://127.0.0.1:{value}"), JsonHelper.GetString(node, "control_token"));
     }
 
-    private async Task<JsonObject> Request((Uri endpoint, string token) config, string path, JsonObject? body, CancellationToken token)
+    internal async Task<JsonObject> Request((Uri endpoint, string token) config, string path, JsonObject? body, CancellationToken token)
     {
         using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, new Uri(config.endpoint, path));
         request.Headers.Authorization = new("Bearer", config.token);

@@ -4,6 +4,14 @@ namespace Reminder.Core;
 
 public sealed class DesktopQueue(string dataDir)
 {
-    public bool CanSend(string thread) => throw new NotImplementedException("SKELETON");
-    public Task<JsonObject> Send(string thread, string text, CancellationToken token = default) => throw new NotImplementedException("SKELETON");
+    private readonly DesktopBridgeClient bridge = new(dataDir);
+
+    public bool CanSend(string thread)
+    {
+        try { bridge.Configuration(); return thread == DesktopBridgeClient.TestThread; }
+        catch { return false; }
+    }
+
+    public Task<JsonObject> Send(string thread, string text, CancellationToken token = default) =>
+        bridge.Request(bridge.Configuration(), $"/control/{thread}/send", new JsonObject { ["text"] = text }, token);
 }
