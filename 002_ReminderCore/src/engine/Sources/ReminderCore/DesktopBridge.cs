@@ -124,7 +124,7 @@ public sealed class DesktopBridgeClient : IDisposable
         try
         {
             var config = Configuration();
-            var requestKey = DesktopControlGate.Key(body?["request_id"]);
+            var requestKey = action == "interrupt" ? "" : DesktopControlGate.Key(body?["request_id"]);
             var turnId = JsonHelper.GetString(body, "turn_id");
             var result = await Request(config, $"/control/{id}/{action}", body, token);
             await Refresh(config, token);
