@@ -87,7 +87,57 @@ public sealed class NativeReminderManager : IDisposable
         }
     }
 
-    public void UpdateTasks(IEnumerable<JsonObject> tasks) => throw new NotImplementedException("SKELETON");
+    public void UpdateTasks(IEnumerable<JsonObject> tasks)
+    {
+        var seen = new HashSet<string>();
+        var unverified = 0;
+        foreach (var task in tasks)
+        {
+            var thread = JsonHelper.GetString(task, "id");
+            var active = JsonHelper.GetString(task, "status") is "running" or "waiting";
+            var context = (JsonObject)task.DeepClone();
+            try
+            {
+                foreach (var (key, value) in source.AuthorizationIdentity(thread))
+                    context[key] = value?.DeepClone();
+            }
+            catch (Exception ex) when (ex is ArgumentException or KeyNotFoundException or IOException or SqliteException)
+            {
+                if (active) unverified++;
+                continue;
+            }
+            Entry? entry;
+            lock (sync)
+            {
+                if (!entries.TryGetValue(thread, out entry))
+                    entries[thread] = entry = new Entry(NativeConversationAccess.Key(JsonHelper.GetString(context, "source_key") + ":" +
+                        JsonHelper.GetString(context, "account_key") + ":" + thread));
+                entry.Context = context;
+                seen.Add(thread);
+            }
+            store.RegisterReminderSource(context);
+            if (active) Follow(thread);
+            if (entry.Phase == "native" && entry.Client?.NotificationConnected == true) continue;
+            try
+            {
+                store.ObserveReminder(context, source.ReminderHistory(context, store.ReminderStarted(context)), false);
+                entry.HistoryHealthy = true;
+            }
+            catch (Exception ex) when (ex is ArgumentException or KeyNotFoundException or IOException or SqliteException or JsonException)
+            {
+                entry.HistoryHealthy = false;
+            }
+        }
+        lock (sync)
+        {
+            foreach (var (thread, entry) in entries.Where(e => !seen.Contains(e.Key)).ToArray())
+            {
+                entries.Remove(thread);
+                _ = (entry.Work ?? Task.CompletedTask).ContinueWith(_ => entry.Client?.DisposeAsync().AsTask() ?? Task.CompletedTask).Unwrap();
+            }
+            unverifiedActive = unverified;
+        }
+    }
 
     public async Task Poll(CancellationToken token = default)
     {

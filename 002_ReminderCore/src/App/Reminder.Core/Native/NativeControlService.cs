@@ -104,7 +104,46 @@ public sealed class NativeControlService : IDisposable
         SetState(current);
     }
 
-    public Task Poll(CancellationToken token) => throw new NotImplementedException("SKELETON");
+    public async Task Poll(CancellationToken token)
+    {
+        if(RetryNow<nextAttempt)return;
+        await gate.WaitAsync(token);
+        try
+        {
+            if(client is null)
+            {
+                client=(connector is not null?await connector(token):await NativeSyncConnection.Connect(dataDirectory,token,threadId,requireAuthorization!,false))
+                    ??throw new IOException("native_owner_unavailable");
+                connections++;
+                client.Start();
+                await client.Initialize(token);
+                await client.DiscoverOwner(token);
+                journal=new BridgeOperationLog(Path.Combine(OperationData,"native-sync","operations.sqlite3"),null,threadId);
+                operations=new NativeSyncOperations(client,OperationData);
+                client.BindRequestDeadlines(journal.LimitNativeRequestDeadline);
+            }
+            await client.Refresh(token);
+            Publish();
+            Reconcile();
+            failures=0;
+        }
+        catch(Exception ex) when(ex is IOException or ArgumentException or InvalidOperationException or TimeoutException or OperationCanceledException
+            or KeyNotFoundException or UnauthorizedAccessException or System.Text.Json.JsonException or Microsoft.Data.Sqlite.SqliteException
+            or System.ComponentModel.Win32Exception)
+        {
+            var owner=client?.OwnerId??"";
+            if(client is not null)await client.DisposeAsync();
+            client=null;
+            if(owner!="")journal?.Disconnect(owner);
+            var delay=Math.Min(15,Math.Pow(2,Math.Min(failures++,4)));
+            nextAttempt=RetryNow+delay;
+            var current=Offline("原生连接中断，稍后自动重试；未确认的操作不重放");
+            current["phase"]="retry";current["error_code"]=JsonHelper.Clean(ex.Message,120);current["retry_in_seconds"]=delay;
+            current["operations"]=Records();current["connections"]=connections;
+            SetState(current);
+        }
+        finally{gate.Release();}
+    }
 
     public JsonObject Snapshot(string thread){
         if(thread!=threadId)return Offline("连接会话不匹配，请重新打开原会话");
