@@ -178,7 +178,7 @@ public sealed class IpcOwner(string home, string[] threads)
         try
         {
             var result = Act(method, thread, p);
-            Console.WriteLine($"{method} {thread} -> {result.ToJsonString()}");
+            Console.WriteLine($"{method} {thread} -> {result.ToJsonString(JsonHelper.Options)}");
             Publish(thread);
             return Reply(Id, result);
         }
@@ -265,7 +265,7 @@ public sealed class IpcOwner(string home, string[] threads)
                 }
             };
             approvals.Add(request);
-            return "approval requested: " + request.ToJsonString();
+            return "approval requested: " + request.ToJsonString(JsonHelper.Options);
         }
     }
 

@@ -92,7 +92,8 @@ public sealed class NativeTests : IDisposable
         var engine = Start();
         engine.Tick();
         engine.Detail(Waiting);
-        var task = await Until(engine, Waiting, t => JsonHelper.GetBool(t["control"], "ready") && t["control"]!["pending"]!.AsArray().Count == 1);
+        var task = await Until(engine, Waiting, t => JsonHelper.GetBool(t["control"], "ready") && t["control"]!["pending"]!.AsArray().Count == 1
+            && JsonHelper.GetNumber(engine.Snapshot()["runtime"]!["native_reminders"], "native_followers") == 2);
         Assert.Equal(("waiting", "native"), (JsonHelper.GetString(task, "status"), JsonHelper.GetString(task["control"], "transport")));
         var reminder = engine.Snapshot()["events"]!.AsArray().Single(e => JsonHelper.GetString(e, "session_id") == Waiting && JsonHelper.GetString(e, "kind") == "input");
         Assert.Equal("active", JsonHelper.GetString(reminder, "status"));
