@@ -38,11 +38,13 @@ public sealed class NativeTests : IDisposable
         _ = new IpcOwner(Home, []).Serve(listener, owner.Token);
         Engine engine;
         lock (EnvLock)
-            do
+            while (true)
             {
                 Environment.SetEnvironmentVariable("CODEX_HOME", Home);
                 engine = new Engine(Data);
-            } while (engine.Source.SourceKey != NativeConversationAccess.Key(Path.GetFullPath(Home)));
+                if (engine.Source.SourceKey == NativeConversationAccess.Key(Path.GetFullPath(Home))) break;
+                engine.Dispose();
+            }
         engines.Add(engine);
         async Task<NativeSyncClient> Connect(string thread, bool observer)
         {
@@ -62,7 +64,7 @@ public sealed class NativeTests : IDisposable
         field.SetValue(engine, value);
     }
 
-    static JsonObject Task(Engine engine, string id) =>
+    static JsonObject Row(Engine engine, string id) =>
         engine.Snapshot()["tasks"]!.AsArray().OfType<JsonObject>().Single(t => JsonHelper.GetString(t, "id") == id);
 
     static async Task<JsonObject> Until(Engine engine, string id, Func<JsonObject, bool> done)
@@ -71,11 +73,11 @@ public sealed class NativeTests : IDisposable
         {
             engine.Tick();
             await engine.PollControl(CancellationToken.None);
-            var task = Task(engine, id);
+            var task = Row(engine, id);
             if (done(task)) return task;
-            await System.Threading.Tasks.Task.Delay(200);
+            await Task.Delay(200);
         }
-        throw new TimeoutException(Task(engine, id).ToJsonString());
+        throw new TimeoutException(Row(engine, id).ToJsonString());
     }
 
     static JsonObject Body(JsonObject control, JsonObject values)
