@@ -93,7 +93,32 @@ public sealed class HubCommandExecutor
         ledger = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))!.AsObject() : new JsonObject();
     }
 
-    public Task<JsonObject> Execute(JsonObject op, CancellationToken token) => throw new NotImplementedException("SKELETON");
+    public async Task<JsonObject> Execute(JsonObject op, CancellationToken token)
+    {
+        var id = JsonHelper.GetString(op, "id");
+        var action = JsonHelper.GetString(op, "action");
+        var body = op["body"] as JsonObject ?? new JsonObject();
+        await gate.WaitAsync(token);
+        try
+        {
+            if (ledger[id] is JsonObject known) return (JsonObject)known.DeepClone();
+            Save(id, Unknown());
+            var target = action switch
+            {
+                "send" => "/api/tasks/" + Uri.EscapeDataString(JsonHelper.GetString(op, "thread_id")) + "/send",
+                "answer" or "approval" or "interrupt" => "/api/tasks/" + Uri.EscapeDataString(JsonHelper.GetString(op, "thread_id")) + "/control/" + action,
+                "ack" or "snooze" => "/api/events/" + Uri.EscapeDataString(JsonHelper.GetString(body, "event_id")) + "/" + action,
+                _ => null
+            };
+            JsonObject result;
+            if (target == null) result = new() { ["outcome"]="rejected", ["message"]="来源电脑不支持此操作" };
+            else try { result = await local(target, (JsonObject)body.DeepClone(), token); }
+            catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.BadRequest) { result = new() { ["outcome"]="rejected", ["message"]=JsonHelper.Clean(e.Message, 600) }; }
+            Save(id, result);
+            return result;
+        }
+        finally { gate.Release(); }
+    }
 
     private static JsonObject Unknown() => new() { ["outcome"]="unknown", ["message"]="来源电脑未确认结果，持续核对原会话；不会自动重发" };
 
