@@ -23,6 +23,7 @@ public class Program
     var url = $"http://127.0.0.1:{port}";
     var builder = WebApplication.CreateBuilder(args);
     builder.WebHost.UseUrls(url).ConfigureKestrel(options => options.Limits.MaxRequestBodySize = 16_000);
+    builder.WebHost.UseStaticWebAssets();
     builder.Services.AddRazorComponents().AddInteractiveServerComponents();
     builder.Services.AddSingleton(new Engine(dataDir));
     builder.Services.AddSingleton<ITaskWorkspace>(s => s.GetRequiredService<Engine>());
@@ -56,6 +57,7 @@ public class Program
         context.Response.StatusCode = 500; await context.Response.WriteAsJsonAsync(new { error = "本地操作失败，待办已保留" });
       }
     });
+    app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
     app.UseAntiforgery();
     app.MapStaticAssets();
     app.MapGet("/app.css", () => Results.Redirect("/_content/Reminder.Ui/app.css"));
