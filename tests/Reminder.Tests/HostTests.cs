@@ -46,7 +46,7 @@ public sealed class HostTests : IDisposable
     private static readonly string Run = G('1'), Wait = G('2'), Done = G('3'), Fail = G('4'), Stop = G('5'), Empty = G('6');
     private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGNwaDgARAwQCgAoDgYBQzpj2gAAAABJRU5ErkJggg==");
 
-    private Process Host(params string[] args) // the host program as a user starts it, on this test's Codex home and data dir
+    private Process Host(params string[] args) // the host program on this test's home and data dir
     {
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
         foreach (var a in new[] { typeof(Scheduler).Assembly.Location, "--data-dir", Data }.Concat(args)) start.ArgumentList.Add(a);
@@ -69,7 +69,7 @@ public sealed class HostTests : IDisposable
         Assert.Single(Directory.GetFiles(Path.Combine(Data, "outbox")));
         using var engine = new Engine(Data);
         engine.Tick();
-        var e = Assert.Single(Events(engine.Store));
+        var e = Assert.Single(Events(engine.Store), x => J.S(x, "session_id") == "s-1"); // CODEX_HOME is process-wide
         Assert.Equal(("input", "active", "Which branch?", "shop"), (J.S(e, "kind"), J.S(e, "status"), J.S(e, "message"), J.S(e, "project")));
         Assert.Empty(Directory.GetFiles(Path.Combine(Data, "outbox")));
         Assert.Equal("input", J.S(Assert.Single(engine.Store.Receipts("s-1")), "normalized_kind"));
@@ -101,11 +101,11 @@ public sealed class HostTests : IDisposable
         engine.UpdateSettings(new JsonObject { ["presence_mode"] = "away", ["sound_enabled"] = false });
         var id = J.S(engine.Dispatch(new JsonObject { ["kind"] = "approval", ["source"] = "manual", ["session_id"] = "s", ["turn_id"] = "t" }), "id");
         engine.Tick();
-        var channels = engine.Snapshot()["deliveries"]!.AsArray().Select(d => J.S(d, "channel")).ToList();
+        var channels = engine.Snapshot()["deliveries"]!.AsArray().Where(d => J.S(d, "event_id") == id).Select(d => J.S(d, "channel")).ToList();
         Assert.Contains("desktop", channels); Assert.Contains("phone_loud_simulated", channels);
         Assert.Equal("phone", Of(engine.Store, id, "route_stage"));
         Assert.Equal("acknowledged", J.S(engine.Act(id, "ack"), "status"));
-        Assert.Empty(engine.Store.ClaimRouted("away"));
+        Assert.DoesNotContain(engine.Store.ClaimRouted("away"), x => J.S(x, "id") == id);
     }
 
     [Fact] // H4
@@ -170,7 +170,7 @@ public sealed class HostTests : IDisposable
         engine.UpdateSettings(new JsonObject { ["sound_enabled"] = false });
         var id = J.S(engine.Dispatch(new JsonObject { ["kind"] = "complete", ["source"] = "manual", ["session_id"] = "s", ["turn_id"] = "t" }), "id");
         engine.Tick(); engine.Tick();
-        Assert.Equal(new[] { id }, engine.Notices.ToArray());
+        Assert.Single(engine.Notices, n => n == id);
         engine.Heartbeat();
         Assert.True(J.B(engine.Snapshot()["runtime"], "desktop_running"));
     }
