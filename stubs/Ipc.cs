@@ -51,9 +51,11 @@ public sealed class IpcOwner(string home, string[] threads)
     readonly Dictionary<string, (JsonObject State, long Revision)> published = [];
     readonly List<JsonObject> approvals = [];
     int approvalIds = 1000;
+    CancellationToken stopping;
 
     public async Task Serve(Socket listener, CancellationToken token)
     {
+        stopping = token;
         _ = Watch(token);
         while (!token.IsCancellationRequested)
             _ = Connection(await listener.AcceptAsync(token), token);
@@ -235,7 +237,7 @@ public sealed class IpcOwner(string home, string[] threads)
     }
 
     // After a follower's action the turn goes on and, while nothing else is asked, ends with a reply.
-    void Continue(string thread, string turn, string reply) => _ = Task.Delay(1500).ContinueWith(_ =>
+    void Continue(string thread, string turn, string reply) => _ = Task.Delay(1500, stopping).ContinueWith(_ =>
     {
         lock (sync)
         {
@@ -244,7 +246,7 @@ public sealed class IpcOwner(string home, string[] threads)
                 .Any(t => JsonHelper.GetString(t, "turnId") == turn && JsonHelper.GetString(t, "status") == "inProgress"))
                 CodexStub.Finish(home, thread, "completed", reply);
         }
-    });
+    }, TaskContinuationOptions.OnlyOnRanToCompletion);
 
     public string Command(string line)
     {
