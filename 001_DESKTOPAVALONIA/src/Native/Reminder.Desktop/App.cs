@@ -200,6 +200,7 @@ public class App : Avalonia.Application
         }
         Add("退出", async () => await ExitAsync());
         tray = new TrayIcon { Icon = CreateIcon(), ToolTipText = "REMINDER 3.0", Menu = menu, IsVisible = !review };
+        TrayIcon.SetIcons(this, new TrayIcons { tray });
         center.TrayClickHandler = (_, _) => center.RestoreFromTray();
         tray.Clicked += center.TrayClickHandler;
         center.MinimizeToTray = () =>
