@@ -15,6 +15,7 @@ internal static class TraySmoke
         void Click(string label) => ((INativeMenuItemExporterEventsImplBridge)items.First(i => i.Header == label)).RaiseClicked();
         try
         {
+            await DesktopSmoke.Wait(() => center.CaptureReady, 15);
             report["menu"] = new JsonArray(items.Select(i => (JsonNode?)i.Header).ToArray());
             if (!tray.IsVisible || tray.Icon is null || tray.Menu != menu || !items.Select(i => i.Header).SequenceEqual(["打开提醒", "设置", "小窗", "检查更新", "退出"])) throw new InvalidOperationException("托盘图标或菜单项不完整");
             report["tray_menu_complete"] = true;
@@ -24,9 +25,8 @@ internal static class TraySmoke
             Click("设置");
             await DesktopSmoke.Wait(() => lifetime.Windows.OfType<ConnectionWindow>().Any(w => w.IsVisible)); report["settings_opens_connection"] = true;
             lifetime.Windows.OfType<ConnectionWindow>().First().Close();
-            var reminder = lifetime.Windows.OfType<ReminderWindow>().Single();
             Click("小窗");
-            await DesktopSmoke.Wait(() => reminder.IsVisible); report["widget_opens_reminder"] = true;
+            await DesktopSmoke.Wait(() => lifetime.Windows.OfType<ReminderWindow>().Any(w => w.IsVisible)); report["widget_opens_reminder"] = true;
             Click("检查更新");
             await DesktopSmoke.Wait(() => J.S(client.State["runtime"]?["updater"], "phase") != "");
             report["update_phase"] = J.S(client.State["runtime"]?["updater"], "phase"); report["passed"] = true;
