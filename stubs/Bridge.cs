@@ -5,13 +5,10 @@
 // happens back into the history. `POST /stub/approval {command, reason}` raises an approval in the running turn.
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using Reminder.Core;
-
-[assembly: InternalsVisibleTo("Reminder.Tests")]
 
 static class BridgeStub
 {
@@ -74,7 +71,7 @@ sealed class BridgeServer : IDisposable
         {
             try { await Task.Delay(300, stop.Token); lock (sync) Look(); }
             catch (OperationCanceledException) { }
-            catch (SqliteException e) { Console.Error.WriteLine("history unreadable: " + e.Message); }
+            catch (Exception e) { Console.Error.WriteLine("history not followed: " + e.Message); }
         }
     }
 
