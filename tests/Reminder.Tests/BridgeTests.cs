@@ -14,18 +14,14 @@ public class BridgeTests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "bridge-test-" + Guid.NewGuid().ToString("N"));
         public string Home => Path.Combine(Dir, "home");
         public string Data => Path.Combine(Dir, "data");
-        public readonly Engine Engine = null!;
+        public readonly Engine Engine;
         public readonly BridgeServer? Server;
         public Setup(int port = 0)
         {
             CodexStub.Init(Home);
             if (port != 0) Server = new(Data, Home, port);
-            do // CODEX_HOME is process-wide and other test classes set it too: build until the engine reads this home
-            {
-                Environment.SetEnvironmentVariable("CODEX_HOME", Home);
-                Engine?.Dispose();
-                Engine = new(Data);
-            } while (Engine.Source.SourceKey != new CodexSource(Data, Home).SourceKey);
+            Environment.SetEnvironmentVariable("CODEX_HOME", Home); // the engine reads Codex's home from there
+            Engine = new(Data);
         }
         public void Dispose() { Engine.Dispose(); Server?.Dispose(); SqliteConnection.ClearAllPools(); Directory.Delete(Dir, true); }
     }

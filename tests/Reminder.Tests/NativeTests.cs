@@ -9,7 +9,6 @@ namespace Reminder.Tests;
 public sealed class NativeTests : IDisposable
 {
     const string Waiting = "5e2a9c3d-7b41-4f0e-8d6a-2c9b1e4f7a30", Running = "0b6c1f52-3d1e-4c8a-9f21-6a0d5e7b2c11";
-    static readonly object EnvLock = new();
     readonly string root = Path.Combine(Path.GetTempPath(), "native-tests-" + Guid.NewGuid().ToString("N"));
     readonly CancellationTokenSource owner = new();
     readonly List<Engine> engines = [];
@@ -36,15 +35,8 @@ public sealed class NativeTests : IDisposable
         listener.Listen();
         owner.Token.Register(listener.Dispose);
         _ = new IpcOwner(Home, []).Serve(listener, owner.Token);
-        Engine engine;
-        lock (EnvLock)
-            while (true)
-            {
-                Environment.SetEnvironmentVariable("CODEX_HOME", Home);
-                engine = new Engine(Data);
-                if (engine.Source.SourceKey == NativeConversationAccess.Key(Path.GetFullPath(Home))) break;
-                engine.Dispose();
-            }
+        Environment.SetEnvironmentVariable("CODEX_HOME", Home);
+        var engine = new Engine(Data);
         engines.Add(engine);
         async Task<NativeSyncClient> Connect(string thread, bool observer)
         {
