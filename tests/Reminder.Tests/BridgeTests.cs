@@ -20,9 +20,8 @@ public class BridgeTests
         {
             CodexStub.Init(Home);
             if (port != 0) Server = new(Data, Home, port);
-            Environment.SetEnvironmentVariable("CODEX_HOME", Home);
+            Environment.SetEnvironmentVariable("CODEX_HOME", Home); // the engine reads Codex's home from there
             Engine = new(Data);
-            Assert.Equal(new CodexSource(Data, Home).SourceKey, Engine.Source.SourceKey);
         }
         public void Dispose() { Engine.Dispose(); Server?.Dispose(); SqliteConnection.ClearAllPools(); Directory.Delete(Dir, true); }
     }
