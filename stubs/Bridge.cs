@@ -99,7 +99,7 @@ sealed class BridgeServer : IDisposable
             Emit("turn/started", new() { ["turn"] = new JsonObject { ["id"] = active = J.S(latest, "turn_id") } });
         if (active == "")
         {
-            if (queued.TryDequeue(out var text)) replying = (CodexStub.StartTurn(home, Thread, text), J.Now + 1.5, text);
+            if (queued.TryDequeue(out var text)) replying = (CodexStub.StartTurn(home, Thread, text), J.Now + 1.5, "已收到：" + text);
             return;
         }
         foreach (var row in Store.Query(db, "SELECT item_id,item_json FROM thread_items WHERE thread_id=$0 AND turn_id=$1 AND item_type='dynamicToolCall'", Thread, active))
@@ -107,7 +107,7 @@ sealed class BridgeServer : IDisposable
                 gate.Observe(new() { ["id"] = J.S(row, "item_id"), ["method"] = "item/tool/requestUserInput", ["params"] = new JsonObject {
                     ["threadId"] = Thread, ["turnId"] = active, ["itemId"] = J.S(row, "item_id"), ["questions"] = item["arguments"]?["questions"]?.DeepClone() } });
         if (replying.Turn == active && J.Now >= replying.At && gate.Snapshot()["pending"]!.AsArray().Count == 0)
-            CodexStub.Finish(home, Thread, "completed", "已收到：" + replying.Text);
+            CodexStub.Finish(home, Thread, "completed", replying.Text);
     }
 
     async Task Serve()
@@ -180,11 +180,19 @@ sealed class BridgeServer : IDisposable
                 {
                     case "answer":
                         var answer = gate.Answer(body);
-                        CodexStub.Answer(home, Thread, string.Join("\n", answer["result"]!["answers"]!.AsObject().Select(a => a.Value!["answers"]![0]!.GetValue<string>())));
+                        var answered = string.Join("\n", answer["result"]!["answers"]!.AsObject().Select(a => a.Value!["answers"]![0]!.GetValue<string>()));
+                        CodexStub.Answer(home, Thread, answered);
+                        replying = (active, J.Now + 1.5, "按你的回答继续：" + answered);
                         resolved = answer["id"];
                         break;
                     case "approval":
+                        // As Codex does: the approved command runs (a declined one is recorded as declined) and the turn goes on.
+                        var asked = gate.Snapshot()["pending"]!.AsArray().FirstOrDefault(p => p!["request_id"]?.ToJsonString() == body["request_id"]?.ToJsonString());
                         resolved = gate.Approve(body)["id"];
+                        var decision = J.S(body, "decision");
+                        CodexStub.Item(home, Thread, new() { ["type"] = "commandExecution", ["id"] = J.S(asked, "item_id"), ["command"] = J.S(asked, "command"), ["status"] = decision == "accept" ? "completed" : "declined" }, active);
+                        if (decision == "cancel") CodexStub.Finish(home, Thread, "interrupted", null);
+                        else replying = (active, J.Now + 1.5, decision == "accept" ? "命令已执行。" : "已按你的决定跳过该命令。");
                         break;
                     case "interrupt":
                         gate.Interrupt(body);

@@ -103,7 +103,7 @@ static class CodexStub
         JsonHelper.GetString(Store.Query(history, "SELECT turn_id FROM thread_turns WHERE thread_id=$0 ORDER BY rollout_ordinal DESC LIMIT 1", thread).FirstOrDefault()
             ?? throw new ArgumentException("no turn in " + thread), "turn_id");
 
-    static void Item(string home, string thread, JsonObject item, string? turn = null)
+    public static void Item(string home, string thread, JsonObject item, string? turn = null)
     {
         using var history = Open(home, "thread_history_1.sqlite");
         item["id"] ??= "item-" + Guid.NewGuid().ToString("N")[..12];
