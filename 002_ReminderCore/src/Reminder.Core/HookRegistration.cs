@@ -113,7 +113,7 @@ public sealed class HubCommandExecutor
             JsonObject result;
             if (target == null) result = new() { ["outcome"]="rejected", ["message"]="来源电脑不支持此操作" };
             else try { result = await local(target, (JsonObject)body.DeepClone(), token); }
-            catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.BadRequest) { result = new() { ["outcome"]="rejected", ["message"]=JsonHelper.Clean(e.Message, 600) }; }
+            catch (HttpRequestException e) when (e.StatusCode is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.NotFound) { result = new() { ["outcome"]="rejected", ["message"]=JsonHelper.Clean(e.Message, 600) }; }
             Save(id, result);
             return result;
         }
