@@ -10,7 +10,7 @@ public static class Hook
     {
         var session = JsonHelper.GetString(hook,"session_id"); if (session == "") return null;
         var name = JsonHelper.GetString(hook,"hook_event_name"); var tool = JsonHelper.GetString(hook,"tool_name"); var turn = JsonHelper.GetString(hook,"turn_id");
-        var project = JsonHelper.GetString(hook,"cwd").Replace('\\','/').TrimEnd('/').Split('/').LastOrDefault() ?? "未命名项目";
+        var project = JsonHelper.GetString(hook,"cwd").Replace('\\','/').TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "未命名项目";
         var o = new JsonObject {
             ["machine"] = Environment.GetEnvironmentVariable("CODEX_REMINDER_MACHINE") ?? JsonHelper.GetString(settings,"machine_name"),
             ["account"] = Environment.GetEnvironmentVariable("CODEX_REMINDER_ACCOUNT") ?? JsonHelper.GetString(settings,"account_label"),
