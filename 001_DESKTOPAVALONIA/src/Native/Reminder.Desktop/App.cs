@@ -70,14 +70,14 @@ public class App : Avalonia.Application
             native.SelectTask(args[threadArg + 1]);
         }
         if (index < 0 || index + 1 >= args.Length) return;
+        if (center is CenterWindow readyWindow)
+            for (var attempt = 0; attempt < 100 && !readyWindow.CaptureReady; attempt++) await Task.Delay(100);
         if (args.Contains("--verify-queue") && center is CenterWindow queueCenter)
         {
             var threadArg = Array.IndexOf(args, "--select-thread");
             try { await queueCenter.VerifyQueue(args[threadArg + 1]); }
             catch (Exception queueError) { J.WriteAtomic(Path.Combine(Paths.Data, "diagnostics", "native-queue-smoke.json"), new JsonObject { ["error"] = J.Clean(queueError.Message, 300) }); }
         }
-        if (center is CenterWindow readyWindow)
-            for (var attempt = 0; attempt < 100 && !readyWindow.CaptureReady; attempt++) await Task.Delay(100);
         await Task.Delay(1300);
         var folder = Path.GetFullPath(args[index + 1]);
         Directory.CreateDirectory(folder);
@@ -234,6 +234,7 @@ public class App : Avalonia.Application
                 await box.ShowDialog(center);
             }
             timer.Start();
+            updateTimer.Start();
             if (desktop.Args?.Contains("--verify-drag") ?? false) dragVerification = DragVerification.Start(center);
             if (review) reminder.ShowPassive();
             if (desktop.Args?.Contains("--smoke-tray") ?? false)
