@@ -1,4 +1,4 @@
-// Stands in for the hub server (gaps.md §S4) that pairs agents and desktops, signs desktops in, keeps what
+// Stands in for the hub server that pairs agents and desktops, signs desktops in, keeps what
 // agents post, hands them queued operations and serves a feed signed with RSA-PSS over manifest.json.
 // Plain HTTP on 127.0.0.1: `hub <STATE_DIR> [port]` writes STATE_DIR/hub.json {url}; update files go in
 // STATE_DIR/feed. A run drives it through POST /admin/codes {kind} → {code}, POST /admin/users
