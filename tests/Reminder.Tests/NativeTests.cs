@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
-using System.Net.Sockets;
-using System.Reflection;
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Reminder.Core;
 
@@ -10,50 +9,41 @@ public sealed class NativeTests : IDisposable
 {
     const string Waiting = "5e2a9c3d-7b41-4f0e-8d6a-2c9b1e4f7a30", Running = "0b6c1f52-3d1e-4c8a-9f21-6a0d5e7b2c11";
     readonly string root = Path.Combine(Path.GetTempPath(), "native-tests-" + Guid.NewGuid().ToString("N"));
-    readonly CancellationTokenSource owner = new();
+    readonly string? temp = Environment.GetEnvironmentVariable("TMPDIR");
     readonly List<Engine> engines = [];
+    Process? ipc;
 
     string Home => Path.Combine(root, "codex");
     string Data => Path.Combine(root, "data");
 
     public void Dispose()
     {
-        owner.Cancel();
+        StopIpc();
         foreach (var engine in engines) engine.Dispose();
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
         if (Directory.Exists(root)) Directory.Delete(root, true);
     }
 
-    // The Codex stand-in's home and its desktop IPC owner on a private socket; the engine's native
-    // managers reach that owner instead of the per-user socket.
+    void StopIpc() { if (ipc is { HasExited: false }) { ipc.Kill(); ipc.WaitForExit(); } }
+
+    // The Codex stand-in's home and the IPC stand-in as the desktop owner on the socket NativeSyncConnection.Connect
+    // opens under the temp dir, which points into this test's folder; native sync enabled as a user enables it.
     Engine Start()
     {
         CodexStub.Init(Home);
         JsonHelper.WriteAtomic(Path.Combine(Data, "native-sync", "client.json"), new JsonObject { ["enabled"] = true });
-        var path = Path.Combine(root, "ipc.sock");
-        var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-        listener.Bind(new UnixDomainSocketEndPoint(path));
-        listener.Listen();
-        owner.Token.Register(listener.Dispose);
-        _ = new IpcOwner(Home, []).Serve(listener, owner.Token);
+        Environment.SetEnvironmentVariable("TMPDIR", root);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Reminder.Stubs.dll"), "ipc", Home }) start.ArgumentList.Add(arg);
+        start.Environment["TMPDIR"] = root;
+        ipc = Process.Start(start)!;
+        Assert.StartsWith("listening on " + root, ipc.StandardOutput.ReadLine());
+        _ = ipc.StandardOutput.ReadToEndAsync();
+        _ = ipc.StandardError.ReadToEndAsync();
         Environment.SetEnvironmentVariable("CODEX_HOME", Home);
         var engine = new Engine(Data);
         engines.Add(engine);
-        async Task<NativeSyncClient> Connect(string thread, bool observer)
-        {
-            var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-            await socket.ConnectAsync(new UnixDomainSocketEndPoint(path));
-            return new NativeSyncClient(new NetworkStream(socket, true), threadId: thread, observerOnly: observer);
-        }
-        Swap(engine, "Native", new NativeControlManager(Data, engine.Source, engine.Store, null, (t, _) => Connect(t, false)));
-        Swap(engine, "Reminders", new NativeReminderManager(Data, engine.Source, engine.Store, (t, _) => Connect(t, true)));
         return engine;
-    }
-
-    static void Swap(Engine engine, string name, IDisposable value)
-    {
-        var field = typeof(Engine).GetField($"<{name}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        ((IDisposable)field.GetValue(engine)!).Dispose();
-        field.SetValue(engine, value);
     }
 
     static JsonObject Row(Engine engine, string id) =>
@@ -128,7 +118,7 @@ public sealed class NativeTests : IDisposable
         engine.Detail(CodexStub.TestThread);
         await Until(engine, CodexStub.TestThread, t => JsonHelper.GetBool(t["control"], "ready"));
         var sent = await engine.Send(CodexStub.TestThread, "导出前先备份");
-        owner.Cancel();
+        StopIpc();
         var control = (await Until(engine, CodexStub.TestThread, t => JsonHelper.GetString(t["control"], "phase") == "retry"))["control"]!;
         Assert.False(JsonHelper.GetBool(control, "ready"));
         Assert.True(JsonHelper.GetNumber(control, "retry_in_seconds") > 0);
