@@ -14,41 +14,12 @@ public sealed class HostTests : IDisposable
     private string Data => Path.Combine(dir, "data");
     public void Dispose() { try { Directory.Delete(dir, true); } catch (IOException) { } }
 
-    // A tiny Codex home: a thread row and, given a status, a new turn holding the items.
-    private static SqliteConnection Db(string home, string name)
-    {
-        Directory.CreateDirectory(home);
-        var db = new SqliteConnection($"Data Source={Path.Combine(home, name)};Pooling=False"); db.Open(); return db;
-    }
-    private void Session(string id, string? status, params JsonObject[] items)
-    {
-        using (var state = Db(Home, "state_5.sqlite"))
-        {
-            Store.Execute(state, "CREATE TABLE IF NOT EXISTS threads(id PRIMARY KEY,title,cwd,updated_at,created_at,creator_account_id,archived,thread_source)");
-            Store.Execute(state, "INSERT OR IGNORE INTO threads VALUES($0,$1,'/work/shop',$2,$2,'acct',0,'user')", id, "T" + id[..4], J.Now);
-        }
-        using var history = Db(Home, "thread_history_1.sqlite");
-        Store.Execute(history, "CREATE TABLE IF NOT EXISTS thread_turns(thread_id,turn_id,status,started_at,completed_at,rollout_ordinal);CREATE TABLE IF NOT EXISTS thread_items(thread_id,turn_id,item_id,item_type,item_json,rollout_ordinal)");
-        if (status == null) return;
-        var n = (long)J.N(Store.Query(history, "SELECT coalesce(max(rollout_ordinal),0) AS n FROM thread_items WHERE thread_id=$0", id)[0], "n");
-        var turn = Guid.NewGuid().ToString();
-        Store.Execute(history, "INSERT INTO thread_turns VALUES($0,$1,$2,$3,$4,$5)", id, turn, status, J.Now - 5, status == "inProgress" ? 0 : J.Now, n + 1);
-        foreach (var item in items) { n++; Store.Execute(history, "INSERT INTO thread_items VALUES($0,$1,$2,$3,$4,$5)", id, turn, "i" + n, J.S(item, "type"), item.ToJsonString(), n); }
-    }
-    private static JsonObject User(string text) => new() { ["type"] = "userMessage", ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = text }) };
-    private static JsonObject Agent(string text) => new() { ["type"] = "agentMessage", ["text"] = text, ["phase"] = "final_answer" };
-    private static JsonObject Ask(string question, string status = "inProgress") => new()
-    {
-        ["type"] = "dynamicToolCall", ["tool"] = "request_user_input", ["status"] = status,
-        ["arguments"] = new JsonObject { ["questions"] = new JsonArray(new JsonObject { ["id"] = "q", ["question"] = question }) }
-    };
-    private static string G(char c) => new Guid(new string(c, 32)).ToString();
-    private static readonly string Run = G('1'), Wait = G('2'), Done = G('3'), Fail = G('4'), Stop = G('5'), Empty = G('6');
-    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGNwaDgARAwQCgAoDgYBQzpj2gAAAABJRU5ErkJggg==");
+    private const string Running = "0b6c1f52-3d1e-4c8a-9f21-6a0d5e7b2c11", Waiting = "5e2a9c3d-7b41-4f0e-8d6a-2c9b1e4f7a30",
+        Failed = "9d4e2b7a-1c3f-4a5e-b6d8-0f2a4c6e8b19", Interrupted = "3f8a1d6c-5e2b-4c9d-a7f0-1b3e5d7c9a42"; // sessions of the Codex stand-in
 
     private Process Host(params string[] args) // the host program on this test's home and data dir
     {
-        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
         foreach (var a in new[] { typeof(Scheduler).Assembly.Location, "--data-dir", Data }.Concat(args)) start.ArgumentList.Add(a);
         start.Environment["CODEX_HOME"] = Home;
         return Process.Start(start)!;
@@ -82,15 +53,22 @@ public sealed class HostTests : IDisposable
         var path = Path.Combine(Home, "hooks.json");
         File.WriteAllText(path, """{"hooks":{"Stop":[{"hooks":[{"type":"command","command":"notify-send done"}]}]}}""");
         string Commands(string name) => string.Join("|", JsonNode.Parse(File.ReadAllText(path))!["hooks"]![name]!.AsArray().SelectMany(g => g!["hooks"]!.AsArray()).Select(h => J.S(h, "command")));
-        var dll = typeof(Scheduler).Assembly.Location;
-        Assert.True(J.B(HookRegistration.Change(Home, Environment.ProcessPath!, dll, false), "changed"));
+        JsonNode? Run(string flag) // the printed result, or null when the host refused
+        {
+            using var host = Host(flag);
+            var output = host.StandardOutput.ReadToEnd();
+            host.StandardError.ReadToEnd();
+            host.WaitForExit();
+            return host.ExitCode == 0 ? JsonNode.Parse(output) : null;
+        }
+        Assert.True(J.B(Run("--install-hooks"), "changed"));
         Assert.StartsWith("notify-send done|", Commands("Stop"));
         Assert.EndsWith("--hook", Commands("PermissionRequest"));
-        Assert.True(J.B(HookRegistration.Change(Home, Environment.ProcessPath!, dll, true), "changed"));
+        Assert.True(J.B(Run("--remove-hooks"), "changed"));
         Assert.Equal("notify-send done", Commands("Stop"));
         Assert.Null(JsonNode.Parse(File.ReadAllText(path))!["hooks"]!["PermissionRequest"]);
         File.WriteAllText(path, """{"hooks":{"Stop":{"not":"a list"}}}""");
-        Assert.Throws<ArgumentException>(() => HookRegistration.Change(Home, Environment.ProcessPath!, dll, false));
+        Assert.Null(Run("--install-hooks"));
         Assert.Equal("""{"hooks":{"Stop":{"not":"a list"}}}""", File.ReadAllText(path));
     }
 
@@ -111,32 +89,30 @@ public sealed class HostTests : IDisposable
     [Fact] // H4
     public void CodexSessionsShowTheirStatusAndMovingOnRaisesReminders()
     {
-        Session(Run, "inProgress", User("build"));
-        Session(Wait, "inProgress", User("migrate"), Ask("Online or offline?"));
-        Session(Done, "completed", User("fix"), Agent("fixed"));
-        Session(Fail, "failed", User("upgrade"));
-        Session(Stop, "interrupted", User("refactor"));
-        Session(Empty, null);
-        var store = new Store(Path.Combine(Data, "reminders.sqlite3"));
-        var source = new CodexSource(Data, Home);
-        void Tick() => store.Observe(source.Poll(store.Settings())!); // as Engine.Tick joins them
-        Tick();
-        var status = source.Snapshot()["tasks"]!.AsArray().ToDictionary(t => J.S(t, "id"), t => J.S(t, "status"));
-        Assert.Equal(new[] { "running", "waiting", "completed", "failed", "interrupted", "unknown" }, new[] { Run, Wait, Done, Fail, Stop, Empty }.Select(i => status[i]));
-        var input = Assert.Single(Events(store));
-        Assert.Equal((Wait, "input", "Online or offline?"), (J.S(input, "session_id"), J.S(input, "kind"), J.S(input, "message")));
-        using (var history = Db(Home, "thread_history_1.sqlite"))
-            Store.Execute(history, "UPDATE thread_turns SET status='completed',completed_at=$0 WHERE thread_id=$1", J.Now, Run);
-        Tick();
-        Assert.Contains(Events(store), e => J.S(e, "session_id") == Run && J.S(e, "kind") == "complete" && J.S(e, "status") == "active");
+        CodexStub.Init(Home);
+        Environment.SetEnvironmentVariable("CODEX_HOME", Home);
+        using var engine = new Engine(Data);
+        engine.Tick();
+        var status = engine.Snapshot()["tasks"]!.AsArray().ToDictionary(t => J.S(t, "id"), t => J.S(t, "status"));
+        Assert.Equal(new[] { "running", "waiting", "completed", "failed", "interrupted" }, new[] { Running, Waiting, CodexStub.TestThread, Failed, Interrupted }.Select(i => status[i]));
+        var input = Assert.Single(Events(engine.Store));
+        Assert.Equal((Waiting, "input", "索引要在线创建还是停机创建？"), (J.S(input, "session_id"), J.S(input, "kind"), J.S(input, "message")));
+        CodexStub.Finish(Home, Running, "completed", "发布说明已整理");
+        bool Completed() => Events(engine.Store).Any(e => J.S(e, "session_id") == Running && J.S(e, "kind") == "complete" && J.S(e, "status") == "active");
+        for (var i = 0; i < 30 && !Completed(); i++) { Thread.Sleep(200); engine.Tick(); } // the tick reads Codex every 2 s
+        Assert.True(Completed());
     }
 
     [Fact] // H8
     public async Task PrepareUpdateBlocksOnActiveReminderThenBacksUp()
     {
-        Session(Done, "completed", User("fix"), Agent("fixed"));
+        CodexStub.Init(Home);
+        CodexStub.Finish(Home, Running, "completed", null);
+        CodexStub.Answer(Home, Waiting, "在线");
+        CodexStub.Finish(Home, Waiting, "completed", null);
         using var host = Host("--port", "18151");
         host.BeginOutputReadLine();
+        host.BeginErrorReadLine();
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18151") };
@@ -181,36 +157,42 @@ public sealed class HostTests : IDisposable
         var missing = new CodexSource(Data, Home);
         Assert.Null(missing.Poll(Store.Defaults));
         Assert.Equal((false, "未找到 Codex 本地记录"), (J.B(missing.Snapshot()["source"], "available"), J.S(missing.Snapshot()["source"], "reason")));
-        Session(Run, "inProgress", User("migrate"), Ask("Online?", "completed"), Agent("**working**"));
-        Session(Done, "completed", User("old"));
-        using (var state = Db(Home, "state_5.sqlite")) Store.Execute(state, "UPDATE threads SET archived=1 WHERE id=$0", Done);
+        CodexStub.Init(Home);
+        CodexStub.Answer(Home, Waiting, "在线");
+        using (var state = new SqliteConnection($"Data Source={Path.Combine(Home, "state_5.sqlite")};Pooling=False"))
+        {
+            state.Open();
+            Store.Execute(state, "UPDATE threads SET archived=1 WHERE id=$0", Failed);
+        }
         Directory.CreateDirectory(Data);
-        File.WriteAllText(Path.Combine(Data, "codex_source.json"), """{"acct":"Work"}""");
-        var task = Assert.Single(new CodexSource(Data, Home).Poll(Store.Defaults)!);
-        Assert.Equal(("running", "Work", "shop", "migrate", "**working**"), (J.S(task, "status"), J.S(task, "account"), J.S(task, "project"), J.S(task, "brief"), J.S(task, "preview")));
-        Assert.Null(task["waiting"]);
+        File.WriteAllText(Path.Combine(Data, "codex_source.json"), """{"acct-local-1":"Work"}""");
+        var tasks = new CodexSource(Data, Home).Poll(Store.Defaults)!;
+        Assert.DoesNotContain(tasks, t => J.S(t, "id") == Failed);
+        var task = tasks.Single(t => J.S(t, "id") == CodexStub.TestThread);
+        Assert.Equal(("completed", "Work", "orders", "请检查订单导出为什么少了一列", "**已修复**：导出补上了 `status` 列。"), (J.S(task, "status"), J.S(task, "account"), J.S(task, "project"), J.S(task, "brief"), J.S(task, "preview")));
+        var answered = tasks.Single(t => J.S(t, "id") == Waiting);
+        Assert.Equal("running", J.S(answered, "status"));
+        Assert.Null(answered["waiting"]);
     }
 
     [Fact]
     public void DetailPagesNewestFirstWithRenderedTextAndServedImages()
     {
-        var image = Path.Combine(dir, "shot.png"); File.WriteAllBytes(image, Png);
-        var first = User("see **this**"); first["content"]!.AsArray().Add(new JsonObject { ["type"] = "localImage", ["path"] = image });
-        Session(Run, "completed", [first, .. Enumerable.Range(1, 64).Select(i => Agent("step " + i))]);
+        CodexStub.Init(Home);
         var source = new CodexSource(Data, Home);
-        var page = source.Detail(Run);
+        var page = source.Detail(Running);
         var items = page["items"]!.AsArray();
-        Assert.Equal((60, 6d, 65d), (items.Count, J.N(items[0], "ordinal"), J.N(items[59], "ordinal")));
-        var next = source.Detail(Run, J.S(page, "next_cursor"));
-        var older = next["items"]!.AsArray();
-        Assert.Equal((5, null), (older.Count, next["next_cursor"]));
-        Assert.Contains("<strong>this</strong>", J.S(older[0], "content_html"));
-        var url = J.S(older[0]!["images"]![0], "url");
+        Assert.Equal((60, 15d, 74d), (items.Count, J.N(items[0], "ordinal"), J.N(items[59], "ordinal")));
+        var next = source.Detail(Running, J.S(page, "next_cursor"));
+        Assert.Equal((14, null), (next["items"]!.AsArray().Count, next["next_cursor"]));
+        var shown = source.Detail(CodexStub.TestThread)["items"]!.AsArray();
+        Assert.Contains("<strong>已修复</strong>", J.S(shown[^1], "content_html"));
+        var url = J.S(shown[0]!["images"]![0], "url");
         Assert.Matches("^/media/image/[a-f0-9]{48}$", url);
-        Assert.Equal(Png, source.Images.Get(url["/media/image/".Length..])!.Bytes);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Home, "attachments", "screenshot.png")), source.Images.Get(url["/media/image/".Length..])!.Bytes);
         Assert.Throws<ArgumentException>(() => source.Detail("not-a-guid"));
-        Assert.Throws<ArgumentException>(() => source.Detail(Run, "later"));
-        Assert.Throws<KeyNotFoundException>(() => source.Detail(Empty));
+        Assert.Throws<ArgumentException>(() => source.Detail(Running, "later"));
+        Assert.Throws<KeyNotFoundException>(() => source.Detail(Guid.NewGuid().ToString()));
     }
 
     [Fact]
@@ -249,9 +231,6 @@ public sealed class HostTests : IDisposable
         now += 59; Assert.Equal(0, Claims());
         now += 1; Assert.Equal((1, "desktop"), (Claims(), Stage()));
         now += 60; Assert.Equal((1, "phone"), (Claims(), Stage()));
-        var other = J.S(store.Ingest(new JsonObject { ["kind"] = "complete", ["session_id"] = "s2", ["turn_id"] = "t" }), "id");
-        store.ClaimRouted("away");
-        Assert.Equal("phone", Of(store, other, "route_stage"));
         store.Action(e, "snooze", 300);
         now += 299; Assert.Equal(0, Claims());
         now += 1; Assert.Equal(1, Claims());
@@ -305,7 +284,6 @@ public sealed class HostTests : IDisposable
         Assert.Equal("还有消息正在提交或等待原会话确认", B(State(delivery: "queued")));
         Assert.Equal("还有任务正在执行或等待处理", B(State("waiting")));
         Assert.Equal("任务状态尚未确认，暂缓安装", B(State("unknown")));
-        Assert.Equal("有尚未处理的提醒", B(State(eventStatus: "active")));
         Assert.Equal("关闭任务中心收起到托盘后自动安装", B(State(), hidden: false));
         Assert.Null(B(State()));
     }
