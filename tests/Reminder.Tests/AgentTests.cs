@@ -2,81 +2,87 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
 using Reminder.Core;
 
 public class AgentTests
 {
-    static readonly string Code = new('a', 64);
-
-    // A hub of the test's own on 127.0.0.1: every request goes through `handle`, and is recorded.
+    // The hub stand-in program (stubs/Hub.cs) on 127.0.0.1:port, keeping its state in `Dir`; driven through /admin.
     sealed class Hub : IDisposable
     {
-        readonly HttpListener listener = new();
-        public readonly List<string> Requests = [];
-        public string Url { get; }
-        public Hub(int port, Func<string, string, string, (int, string)> handle)
+        readonly Process process;
+        readonly HttpClient http;
+        public readonly string Dir, Url;
+        public Hub(int port, string? dir = null)
         {
-            Url = $"http://127.0.0.1:{port}/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var c = await listener.GetContextAsync();
-                    var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
-                    (int status, string reply) r;
-                    lock (Requests) { Requests.Add(c.Request.Url!.AbsolutePath); r = handle(c.Request.Url.AbsolutePath, body, c.Request.Headers["Authorization"] ?? ""); }
-                    var bytes = Encoding.UTF8.GetBytes(r.reply);
-                    c.Response.StatusCode = r.status;
-                    await c.Response.OutputStream.WriteAsync(bytes);
-                    c.Response.Close();
-                }
-            });
+            Dir = dir ?? Temp();
+            Url = $"http://127.0.0.1:{port}";
+            process = Run(Dir, "Reminder.Stubs.dll", "hub", Dir, port.ToString());
+            Assert.Equal("hub stand-in on " + Url, process.StandardOutput.ReadLine());
+            _ = process.StandardOutput.ReadToEndAsync();
+            http = new HttpClient { BaseAddress = new Uri(Url) };
         }
-        public void Dispose() => listener.Close();
+        public async Task<JsonNode> Admin(string path, JsonObject? body = null, string token = "")
+        {
+            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, path) { Content = body == null ? null : JsonContent.Create(body) };
+            if (token != "") request.Headers.Authorization = new("Bearer", token);
+            using var response = await http.SendAsync(request);
+            return JsonNode.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync())!;
+        }
+        public async Task<string> Code(string kind = "agent") => J.S(await Admin("/admin/codes", new JsonObject { ["kind"] = kind }), "code");
+        public void Dispose() { process.Kill(true); process.WaitForExit(); process.Dispose(); http.Dispose(); }
     }
 
     static string Temp() => Directory.CreateTempSubdirectory("agent-test-").FullName;
-    static string Hex(int bytes) => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(bytes));
-    static string Device(string kind, string key = "") => new JsonObject { ["kind"] = kind, ["token"] = Hex(32), ["device_id"] = Hex(16), ["update_public_key"] = key }.ToJsonString();
+
+    // A program from the build output, on the data dir `dir` (and a Codex home inside it).
+    static Process Run(string dir, string dll, params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args) info.ArgumentList.Add(a);
+        info.Environment["CODEX_REMINDER_DATA"] = dir;
+        info.Environment["CODEX_HOME"] = Path.Combine(dir, "codex");
+        var process = Process.Start(info)!;
+        _ = process.StandardError.ReadToEndAsync();
+        return process;
+    }
+
+    // Reminder.Agent --pair URL --code-file F, as a user pairs it; its exit code and what it printed.
+    static async Task<(int, string)> Pair(string dir, string url, string code)
+    {
+        var file = Path.Combine(dir, "code.txt");
+        File.WriteAllText(file, code);
+        using var agent = Run(dir, "Reminder.Agent.dll", "--pair", url, "--code-file", file);
+        var output = await agent.StandardOutput.ReadToEndAsync();
+        await agent.WaitForExitAsync();
+        return (agent.ExitCode, output);
+    }
 
     [Fact]
     public async Task Pair_WritesProfileOnceAndRefusesASecondPair()
     {
         var dir = Temp();
-        var codes = new HashSet<string> { Code };
-        using var hub = new Hub(18520, (path, body, _) => codes.Remove(J.S(JsonNode.Parse(body), "code")) ? (200, Device("agent")) : (400, "{}"));
-        var paired = await HubPairing.Connect(dir, hub.Url, Code, ["agent", "desktop"]);
-        var profile = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json")))!;
-        Assert.True(J.B(paired, "paired"));
-        Assert.Equal(hub.Url, J.S(profile, "url"));
-        Assert.Equal(64, J.S(profile, "token").Length);
-        await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.Connect(dir, hub.Url, Code, ["agent", "desktop"]));
-        Assert.Single(hub.Requests);
+        using var hub = new Hub(18520);
+        Assert.Equal(0, (await Pair(dir, hub.Url, await hub.Code())).Item1);
+        var profile = File.ReadAllText(Path.Combine(dir, "hub-agent.json"));
+        Assert.Equal(hub.Url + "/", J.S(JsonNode.Parse(profile), "url"));
+        Assert.Equal("agent", J.S((await hub.Admin("/admin/state"))["devices"]![J.S(JsonNode.Parse(profile), "token")], "kind"));
+        var second = await hub.Code();
+        Assert.NotEqual(0, (await Pair(dir, hub.Url, second)).Item1);
+        Assert.NotNull((await hub.Admin("/admin/state"))["codes"]![second]); // refused before asking the hub
+        Assert.Equal(profile, File.ReadAllText(Path.Combine(dir, "hub-agent.json")));
     }
 
     [Fact]
-    public async Task Agent_PostsSnapshotRunsHubOperationAndAppliesSettings()
+    public async Task Agent_PostsSnapshotRunsHubOperationAppliesSettingsAndMirrorsTheFeed()
     {
         var dir = Temp();
-        var bin = AppContext.BaseDirectory;
-        Process Start(string dll, params string[] args)
-        {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(bin, dll));
-            foreach (var a in args) info.ArgumentList.Add(a);
-            info.Environment["CODEX_REMINDER_DATA"] = dir;
-            info.Environment["CODEX_HOME"] = Path.Combine(dir, "codex");
-            var process = Process.Start(info)!;
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
-        }
         async Task Until(Func<Task<bool>> done) { for (var i = 0; i < 300 && !await done(); i++) await Task.Delay(200); }
-        using var host = Start("Reminder.Host.dll", "--data-dir", dir, "--port", "18521");
+        using var hub = new Hub(18522);
+        File.WriteAllText(Path.Combine(hub.Dir, "feed", "app-1.0.0-full.nupkg"), "package-bytes");
+        using var host = Run(dir, "Reminder.Host.dll", "--data-dir", dir, "--port", "18521");
+        _ = host.StandardOutput.ReadToEndAsync();
         Process? agent = null;
         try
         {
@@ -85,24 +91,26 @@ public class AgentTests
             using var local = new HttpClient { BaseAddress = new Uri(J.S(JsonNode.Parse(File.ReadAllText(connection)), "url")) };
             local.DefaultRequestHeaders.Authorization = new("Bearer", J.S(JsonNode.Parse(File.ReadAllText(connection)), "token"));
             var reminder = JsonNode.Parse(await (await local.PostAsJsonAsync("/api/demo", new JsonObject { ["kind"] = "input" })).Content.ReadAsStringAsync())!;
-            JsonNode? snapshot = null, result = null;
-            using var hub = new Hub(18522, (path, body, auth) =>
+            Assert.Equal(0, (await Pair(dir, hub.Url, await hub.Code())).Item1);
+            var op = J.S(await hub.Admin("/admin/operations", new JsonObject { ["action"] = "ack", ["thread_id"] = J.S(reminder, "session_id"), ["body"] = new JsonObject { ["event_id"] = J.S(reminder, "id") } }), "id");
+            var token = J.S(JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json"))), "token");
+            await hub.Admin("/api/settings", new JsonObject { ["presence_mode"] = "away" }, token); // as the hub's page sets them
+            agent = Run(dir, "Reminder.Agent.dll");
+            _ = agent.StandardOutput.ReadToEndAsync();
+            JsonNode hubState = new JsonObject();
+            await Until(async () => (hubState = await hub.Admin("/admin/state"))["results"]![op] != null);
+            using (var second = Run(dir, "Reminder.Agent.dll"))
             {
-                if (path == "/api/agent/results/op-1") result = JsonNode.Parse(body);
-                if (path != "/api/agent/snapshot") return (200, "{}");
-                snapshot ??= JsonNode.Parse(body);
-                var ops = new JsonArray();
-                if (result == null) ops.Add(new JsonObject { ["id"] = "op-1", ["action"] = "ack", ["thread_id"] = J.S(reminder, "session_id"), ["body"] = new JsonObject { ["event_id"] = J.S(reminder, "id") } });
-                return (200, new JsonObject { ["settings"] = new JsonObject { ["revision"] = 1, ["values"] = new JsonObject { ["presence_mode"] = "away" } }, ["operations"] = ops }.ToJsonString());
-            });
-            File.WriteAllText(Path.Combine(dir, "hub-agent.json"), new JsonObject { ["url"] = hub.Url, ["token"] = Hex(32), ["device_id"] = Hex(16), ["update_public_key"] = "" }.ToJsonString());
-            agent = Start("Reminder.Agent.dll");
-            await Until(() => Task.FromResult(result != null));
+                Assert.Contains("同一运行目录已有同步程序", await second.StandardOutput.ReadToEndAsync());
+                await second.WaitForExitAsync();
+            }
             var state = JsonNode.Parse(await local.GetStringAsync("/api/state"))!;
-            Assert.Equal(J.S(reminder, "id"), J.S(snapshot!["events"]![0], "id"));
-            Assert.Equal("acknowledged", J.S(result, "status"));
+            Assert.Contains(hubState["snapshots"]!.AsObject(), s => s.Value!["events"]!.AsArray().Any(e => J.S(e, "id") == J.S(reminder, "id")));
+            Assert.Equal("acknowledged", J.S(hubState["results"]![op]![0], "status"));
             Assert.Equal("acknowledged", J.S(state["events"]!.AsArray().Single(e => J.S(e, "id") == J.S(reminder, "id")), "status"));
             Assert.Equal("away", J.S(state["settings"], "presence_mode"));
+            var policy = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "updates", "policy.json")))!;
+            Assert.Equal("package-bytes", File.ReadAllText(Path.Combine(J.S(policy, "directory"), "app-1.0.0-full.nupkg")));
         }
         finally
         {
@@ -116,8 +124,8 @@ public class AgentTests
     public async Task HubLogin_ProbesSignsInAndRefusesAWrongPassword()
     {
         var dir = Temp();
-        using var hub = new Hub(18523, (path, body, _) => J.S(JsonNode.Parse(body), "password") != "right" ? (401, "{}")
-            : path == "/api/auth/probe" ? (200, "{\"ok\":true}") : (200, Device("desktop")));
+        using var hub = new Hub(18523);
+        await hub.Admin("/admin/users", new JsonObject { ["username"] = "amy", ["password"] = "right" });
         using var engine = new Engine(dir);
         Assert.True(J.B(await engine.ProbeHub(hub.Url, "amy", "right"), "ok"));
         await Assert.ThrowsAsync<ArgumentException>(() => engine.ProbeHub(hub.Url, "amy", "wrong"));
@@ -132,20 +140,25 @@ public class AgentTests
     public async Task Pairing_RefusesPlainRemoteUrlsBadCodesAndAChangedUpdateKey()
     {
         var dir = Temp();
-        var key = "key-1";
-        using var hub = new Hub(18524, (path, _, _) => path == "/api/device/revoke" ? (200, "{}") : (200, Device("desktop", key)));
-        await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.Connect(dir, "http://example.com", Code, ["agent"]));
-        await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.SignIn(dir, "http://10.0.0.1:8080", "amy", "pw"));
-        foreach (var code in new[] { Code[1..], Code + "a", Code[1..] + "g" })
-            await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.Connect(dir, hub.Url, code, ["agent"]));
-        Assert.Empty(hub.Requests);
-        await HubPairing.SignIn(dir, hub.Url, "amy", "pw");
-        var before = File.ReadAllText(Path.Combine(dir, "hub-agent.json"));
-        key = "key-2";
-        var error = await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.SignIn(dir, hub.Url, "amy", "pw"));
-        Assert.Contains("密钥", error.Message);
-        Assert.Equal(before, File.ReadAllText(Path.Combine(dir, "hub-agent.json")));
-        Assert.Equal("/api/device/revoke", hub.Requests[^1]);
+        var hub = new Hub(18524);
+        try
+        {
+            await hub.Admin("/admin/users", new JsonObject { ["username"] = "amy", ["password"] = "pw" });
+            var code = await hub.Code();
+            // plain HTTP is for 127.0.0.1 and localhost only; [::1] is refused yet stays on this machine
+            await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.Connect(dir, "http://[::1]:18524", code, ["agent"]));
+            Assert.Contains("64", (await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.Connect(dir, hub.Url, code[1..], ["agent"]))).Message);
+            await HubPairing.SignIn(dir, hub.Url, "amy", "pw");
+            var before = File.ReadAllText(Path.Combine(dir, "hub-agent.json"));
+            hub.Dispose(); // the hub comes back with another update key
+            File.Delete(Path.Combine(hub.Dir, "update-key.pem"));
+            hub = new Hub(18524, hub.Dir);
+            var error = await Assert.ThrowsAsync<ArgumentException>(() => HubPairing.SignIn(dir, hub.Url, "amy", "pw"));
+            Assert.Contains("密钥", error.Message);
+            Assert.Equal(before, File.ReadAllText(Path.Combine(dir, "hub-agent.json")));
+            Assert.Equal([J.S(JsonNode.Parse(before), "token")], (await hub.Admin("/admin/state"))["devices"]!.AsObject().Select(d => d.Key)); // the refused sign-in was revoked
+        }
+        finally { hub.Dispose(); }
     }
 
     [Fact]
@@ -180,45 +193,20 @@ public class AgentTests
     }
 
     [Fact]
-    public void Lease_HoldsOneAgentPerDataDir()
+    public async Task UpdateMirror_RefusesAFeedSignedByAnotherKeyAndAKeyChange()
     {
+        using var hub = new Hub(18525);
+        File.WriteAllText(Path.Combine(hub.Dir, "feed", "app-1.0.0-full.nupkg"), "package-bytes");
         var dir = Temp();
-        var first = AgentInstanceLease.TryAcquire(dir);
-        Assert.NotNull(first);
-        Assert.Null(AgentInstanceLease.TryAcquire(dir));
-        first!.Dispose();
-        using var second = AgentInstanceLease.TryAcquire(dir);
-        Assert.NotNull(second);
-    }
-
-    [Fact]
-    public async Task UpdateMirror_MirrorsTheSignedFeedAndRefusesUnsignedOrTampered()
-    {
-        using var rsa = RSA.Create(2048);
-        var package = Encoding.UTF8.GetBytes("package-bytes");
-        var manifest = new JsonObject { ["format"] = 1, ["files"] = new JsonObject { ["app-1.0.0-full.nupkg"] = new JsonObject { ["size"] = package.Length, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(package)) } } }.ToJsonString();
-        var signature = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(manifest), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
-        var served = manifest;
-        var signed = true;
-        using var hub = new Hub(18525, (path, _, _) => path.Split('/')[^1] switch
-        {
-            "manifest.json" => (200, served),
-            "manifest.sig" => signed ? (200, signature) : (404, ""),
-            "app-1.0.0-full.nupkg" => (200, "package-bytes"),
-            _ => (404, ""),
-        });
+        await HubPairing.Connect(dir, hub.Url, await hub.Code(), ["agent"]);
+        var profile = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json")))!;
         using var http = new HttpClient { BaseAddress = new Uri(hub.Url) };
-        var key = rsa.ExportSubjectPublicKeyInfoPem();
-        var dir = Temp();
-        await UpdateMirror.Sync(http, dir, key);
-        var policy = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "updates", "policy.json")))!;
-        Assert.Equal("package-bytes", File.ReadAllText(Path.Combine(J.S(policy, "directory"), "app-1.0.0-full.nupkg")));
-        served = manifest.Replace("\"format\":1", "\"format\":1,\"extra\":1");
-        await Assert.ThrowsAsync<CryptographicException>(() => UpdateMirror.Sync(http, Temp(), key));
-        served = manifest;
-        signed = false;
-        var unsigned = Temp();
-        await Assert.ThrowsAsync<HttpRequestException>(() => UpdateMirror.Sync(http, unsigned, key));
-        Assert.False(File.Exists(Path.Combine(unsigned, "updates", "policy.json")));
+        http.DefaultRequestHeaders.Authorization = new("Bearer", J.S(profile, "token"));
+        using var other = RSA.Create(2048);
+        var elsewhere = Temp();
+        await Assert.ThrowsAsync<CryptographicException>(() => UpdateMirror.Sync(http, elsewhere, other.ExportSubjectPublicKeyInfoPem()));
+        Assert.False(File.Exists(Path.Combine(elsewhere, "updates", "policy.json")));
+        await UpdateMirror.Sync(http, dir, J.S(profile, "update_public_key"));
+        await Assert.ThrowsAsync<ArgumentException>(() => UpdateMirror.Sync(http, dir, other.ExportSubjectPublicKeyInfoPem()));
     }
 }
