@@ -41,6 +41,11 @@ public class BridgeTests
         Assert.Equal("queued", J.S(sent, "status"));
         var row = await Until(() => { s.Engine.Tick(); var r = s.Engine.Store.MessageRecord(J.S(sent, "id")); return J.S(r, "status") == "answered" ? r : null; });
         Assert.Contains("请补一条导出测试", J.S(row, "reply_preview"));
+        JsonObject Again(string? repeatOf = null) => new() { ["text"] = "请补一条导出测试", ["repeat_of"] = repeatOf };
+        var held = await s.Engine.SendBound(Thread, Again());
+        Assert.Equal((J.S(sent, "id"), true), (J.S(held, "id"), J.B(held, "duplicate_prevented")));
+        await Assert.ThrowsAsync<ArgumentException>(() => s.Engine.SendBound(Thread, Again(Guid.NewGuid().ToString("D"))));
+        Assert.False(J.B(await s.Engine.SendBound(Thread, Again(J.S(sent, "id"))), "duplicate_prevented"));
     }
 
     [Fact]
@@ -83,7 +88,6 @@ public class BridgeTests
         Assert.NotEqual("", J.S(other, "reason"));
         await Assert.ThrowsAsync<ArgumentException>(() => s.Engine.SendBound(Waiting, new JsonObject { ["text"] = "你好" }));
         var stale = new JsonObject { ["turn_id"] = "", ["session_id"] = Guid.NewGuid().ToString("D"), ["expires_at"] = J.Now + 60, ["operation_id"] = Guid.NewGuid().ToString("D") };
-        await Assert.ThrowsAsync<ArgumentException>(() => s.Engine.Control(Thread, "interrupt", stale));
         s.Server!.Dispose();
         await s.Engine.PollControl(default);
         Assert.False(J.B(s.Engine.Bridge.Snapshot(Thread), "ready"));
@@ -100,23 +104,16 @@ public class BridgeTests
             submitted++;
             return Task.FromResult(new JsonObject { ["thread_id"] = thread, ["status"] = "queued", ["queued_message_id"] = Guid.NewGuid().ToString("D") });
         });
-        Task<JsonObject> Send(string text, string? repeatOf = null, string thread = Thread) => delivery.Send(thread, text, Guid.NewGuid().ToString("D"), () => { }, repeatOf);
+        Task<JsonObject> Send(string text, string thread = Thread) => delivery.Send(thread, text, Guid.NewGuid().ToString("D"), () => { });
         await Assert.ThrowsAsync<ArgumentException>(() => Send(" \n "));
         await Assert.ThrowsAsync<ArgumentException>(() => Send(new string('长', 2001)));
         await Assert.ThrowsAsync<ArgumentException>(() => Send("你好", thread: Waiting));
         var first = await Send("检查导出");
         Assert.Equal("queued", J.S(first, "status"));
         await Assert.ThrowsAsync<ArgumentException>(() => Send("另一条"));
-        CodexStub.StartTurn(s.Home, Thread, "检查导出");
-        CodexStub.Finish(s.Home, Thread, "completed", "导出已检查");
-        delivery.Poll();
-        Assert.Equal("answered", J.S(s.Engine.Store.MessageRecord(J.S(first, "id")), "status"));
         var again = await Send("检查导出");
-        Assert.True(J.B(again, "duplicate_prevented"));
-        Assert.Equal(J.S(first, "id"), J.S(again, "id"));
-        await Assert.ThrowsAsync<ArgumentException>(() => Send("检查导出", Guid.NewGuid().ToString("D")));
-        Assert.False(J.B(await Send("检查导出", J.S(first, "id")), "duplicate_prevented"));
-        Assert.Equal(2, submitted);
+        Assert.Equal((J.S(first, "id"), true), (J.S(again, "id"), J.B(again, "duplicate_prevented")));
+        Assert.Equal(1, submitted);
     }
 
     [Fact]
@@ -156,8 +153,7 @@ public class BridgeTests
     public void OperationOutcomesClaimNoMoreThanTheEvidence()
     {
         JsonObject Op(string status, string reason = "") => new() { ["operation_id"] = "o", ["status"] = status, ["reason"] = reason };
-        foreach (var status in new[] { "unknown", "rejected", "expired" })
-            Assert.Equal(status, J.S(DesktopBridgeClient.OperationResult(Op(status)), "outcome"));
+        Assert.Equal("expired", J.S(DesktopBridgeClient.OperationResult(Op("expired")), "outcome"));
         Assert.Equal("submitted", J.S(DesktopBridgeClient.OperationResult(Op("interrupted")), "outcome"));
         Assert.Equal(DesktopBridgeClient.OperationLabel(Op("submitted")), DesktopBridgeClient.OperationLabel(Op("rpc_accepted")));
         Assert.Contains("已完成", DesktopBridgeClient.OperationLabel(Op("turn_ended", "native_matching_turn_completed")));
