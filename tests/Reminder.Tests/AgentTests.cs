@@ -121,6 +121,30 @@ public class AgentTests
     }
 
     [Fact]
+    public async Task HubPairFromThePage_RefusesAnAgentCodeAndPairsWithADesktopCode()
+    {
+        var dir = Temp();
+        using var hub = new Hub(18527);
+        using var host = Run(dir, "Reminder.Host.dll", "--data-dir", dir, "--port", "18526");
+        _ = host.StandardOutput.ReadToEndAsync();
+        try
+        {
+            var connection = Path.Combine(dir, "connection.json");
+            for (var i = 0; i < 150 && !File.Exists(connection); i++) await Task.Delay(200);
+            using var local = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18526") };
+            local.DefaultRequestHeaders.Authorization = new("Bearer", J.S(JsonNode.Parse(File.ReadAllText(connection)), "token"));
+            Task<HttpResponseMessage> Pair(string code) => local.PostAsJsonAsync("/api/hub/pair", new JsonObject { ["url"] = hub.Url, ["code"] = code });
+            Assert.Equal(HttpStatusCode.BadRequest, (await Pair(await hub.Code("agent"))).StatusCode);
+            Assert.True(J.B(JsonNode.Parse(await (await Pair(await hub.Code("desktop"))).EnsureSuccessStatusCode().Content.ReadAsStringAsync()), "paired"));
+            var info = JsonNode.Parse(await local.GetStringAsync("/api/hub/connection"))!;
+            Assert.Equal((true, hub.Url + "/"), (J.B(info, "configured"), J.S(info, "url")));
+            var token = J.S(JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json"))), "token");
+            Assert.Equal("desktop", J.S((await hub.Admin("/admin/state"))["devices"]![token], "kind"));
+        }
+        finally { host.Kill(true); }
+    }
+
+    [Fact]
     public async Task HubLogin_ProbesSignsInAndRefusesAWrongPassword()
     {
         var dir = Temp();
