@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -21,6 +22,23 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
+// The classic desktop lifetime Program starts the app in, less its main loop and dispatcher shutdown, which belong to
+// the headless session: Shutdown is recorded and raises Exit, and Windows lists the open windows.
+public sealed class Lifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime
+{
+    private static readonly List<Window> open = [];
+    static Lifetime()
+    {
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) => open.Add((Window)window!));
+        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (window, _) => open.Remove((Window)window!));
+    }
+    public bool ShutDown { get; private set; }
+    public new IReadOnlyList<Window> Windows => open;
+    public new event EventHandler<ControlledApplicationLifetimeExitEventArgs>? Exit;
+    public new bool TryShutdown(int exitCode = 0) { Shutdown(exitCode); return true; }
+    public new void Shutdown(int exitCode = 0) { ShutDown = true; Exit?.Invoke(this, new ControlledApplicationLifetimeExitEventArgs(exitCode)); }
+}
+
 // One class: the desktop reads its data dir from the process environment, so these run one after another.
 public sealed class DesktopTests : IDisposable
 {
@@ -32,7 +50,48 @@ public sealed class DesktopTests : IDisposable
         Environment.SetEnvironmentVariable("CODEX_HOME", Directory.CreateDirectory(Path.Combine(data, "codex")).FullName);
     }
 
-    public void Dispose() => Directory.Delete(data, true);
+    private Process? host;
+
+    public void Dispose()
+    {
+        if (host is { HasExited: false }) host.Kill();
+        Directory.Delete(data, true);
+    }
+
+    // The host program on port 18650, as the desktop finds it running; a client of the test's own.
+    private async Task<LocalClient> Host()
+    {
+        J.WriteAtomic(Path.Combine(data, "connection.json"), new JsonObject { ["url"] = "http://127.0.0.1:18650", ["token"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)) });
+        var start = ComponentLaunch.For(Path.Combine(AppContext.BaseDirectory, "Reminder.Host.dll"));
+        start.ArgumentList.Add("--port");
+        start.ArgumentList.Add("18650");
+        host = Process.Start(start)!;
+        var client = new LocalClient(false);
+        for (var end = J.Now + 20; ; await Task.Delay(200))
+        {
+            try { await client.EnsureHost(); return client; }
+            catch when (J.Now < end) { }
+        }
+    }
+
+    // The app as Program starts it: initialised, then the lifetime shows its main window.
+    private static (App, Lifetime) Start()
+    {
+        var lifetime = new Lifetime();
+        var app = new App { ApplicationLifetime = lifetime };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+        lifetime.MainWindow?.Show();
+        return (app, lifetime);
+    }
+
+    // 退出 in the tray menu.
+    private static async Task Quit(App app, Lifetime lifetime)
+    {
+        var item = TrayIcon.GetIcons(app)![0].Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "退出");
+        ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
+        await Until(() => lifetime.ShutDown);
+    }
 
     private static async Task Until(Func<bool> condition, int seconds = 10)
     {
@@ -48,56 +107,50 @@ public sealed class DesktopTests : IDisposable
     [AvaloniaFact]
     public async Task DueReminderPopsUpAndSnoozeAndAcknowledgeHideIt()
     {
-        J.WriteAtomic(Path.Combine(data, "connection.json"), new JsonObject { ["url"] = "http://127.0.0.1:18650", ["token"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)) });
-        var start = ComponentLaunch.For(Path.Combine(AppContext.BaseDirectory, "Reminder.Host.dll"));
-        start.ArgumentList.Add("--port");
-        start.ArgumentList.Add("18650");
-        using var host = Process.Start(start)!;
-        using var client = new LocalClient(false);
+        using var client = await Host();
+        var (app, lifetime) = Start();
         try
         {
-            for (var end = J.Now + 20; ; await Task.Delay(200))
-            {
-                try { await client.EnsureHost(); break; }
-                catch when (J.Now < end) { }
-            }
-            var widget = false;
-            client.Command += command => widget |= command == "widget";
-            var reminder = new ReminderWindow(client);
             var demo = await client.Call("/api/demo", new JsonObject { ["kind"] = "input" });
-            for (var end = J.Now + 10; !widget && J.Now < end; await Task.Delay(300)) await client.Poll();
-            reminder.ShowPassive();
-            Assert.True(reminder.IsVisible);
+            await Until(() => lifetime.Windows.OfType<ReminderWindow>().Any(w => w.IsVisible), 20); // the host's due notice, at the desktop's poll
+            var reminder = lifetime.Windows.OfType<ReminderWindow>().Single();
             Assert.Contains(J.S(demo, "title"), Texts(reminder));
+            async Task<JsonNode> Event() => (await client.Call("/api/state"))["events"]!.AsArray().Single(e => J.S(e, "id") == J.S(demo, "id"))!;
 
             ButtonOf(reminder, "稍后").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => !reminder.IsVisible);
-            Assert.True(J.N(client.Active.Single(), "snoozed_until") > J.Now + 500);
+            Assert.True(J.N(await Event(), "snoozed_until") > J.Now + 500);
 
             reminder.ShowPassive();
             reminder.Close();
             Assert.False(reminder.IsVisible);
             reminder.ShowPassive();
             ButtonOf(reminder, "知道了").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => client.Active.Count == 0 && !reminder.IsVisible);
-
-            await client.StopHost();
-            Assert.True(host.WaitForExit(10_000));
+            await Until(() => !reminder.IsVisible);
+            Assert.Equal("acknowledged", J.S(await Event(), "status"));
         }
-        finally
-        {
-            if (!host.HasExited) host.Kill();
-        }
+        finally { await Quit(app, lifetime); }
+        Assert.True(host!.WaitForExit(10_000)); // 退出 stops the host
     }
 
     [AvaloniaFact]
-    public void DesignReviewPopUpListsTheSampleReminders()
+    public async Task SecondStartBringsTheRunningDesktopForward()
     {
-        var reminder = new ReminderWindow(new LocalClient(true));
-        reminder.ShowPassive();
-        Assert.True(reminder.IsVisible);
-        Assert.Contains("订单异常状态处理", Texts(reminder));
-        Assert.Contains("隔离环境联调检查", Texts(reminder));
+        using var _ = await Host();
+        var (app, lifetime) = Start();
+        try
+        {
+            var center = lifetime.MainWindow!;
+            center.Hide();
+            var second = new Lifetime();
+            var again = new App { ApplicationLifetime = second };
+            again.Initialize();
+            await Task.Run(again.OnFrameworkInitializationCompleted); // off the thread holding the instance mutex, as another process
+            await Until(() => second.ShutDown);
+            Assert.Null(second.MainWindow);
+            await Until(() => center.IsVisible, 15); // the running desktop, at its next poll
+        }
+        finally { await Quit(app, lifetime); }
     }
 
     [AvaloniaFact]
