@@ -48,15 +48,27 @@ public class AgentTests
         return process;
     }
 
-    // Reminder.Agent --pair URL --code-file F, as a user pairs it; its exit code and what it printed.
-    static async Task<(int, string)> Pair(string dir, string url, string code)
+    // Reminder.Agent --pair URL --code-file F, as a user pairs it; its exit code.
+    static async Task<int> Pair(string dir, string url, string code)
     {
         var file = Path.Combine(dir, "code.txt");
         File.WriteAllText(file, code);
         using var agent = Run(dir, "Reminder.Agent.dll", "--pair", url, "--code-file", file);
-        var output = await agent.StandardOutput.ReadToEndAsync();
+        _ = agent.StandardOutput.ReadToEndAsync();
         await agent.WaitForExitAsync();
-        return (agent.ExitCode, output);
+        return agent.ExitCode;
+    }
+
+    // The host program on `port` once it has written connection.json, and a client with its token.
+    static async Task<(Process, HttpClient)> Host(string dir, int port)
+    {
+        var host = Run(dir, "Reminder.Host.dll", "--data-dir", dir, "--port", port.ToString());
+        _ = host.StandardOutput.ReadToEndAsync();
+        var connection = Path.Combine(dir, "connection.json");
+        for (var i = 0; i < 150 && !File.Exists(connection); i++) await Task.Delay(200);
+        var local = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        local.DefaultRequestHeaders.Authorization = new("Bearer", J.S(JsonNode.Parse(File.ReadAllText(connection)), "token"));
+        return (host, local);
     }
 
     [Fact]
@@ -64,12 +76,12 @@ public class AgentTests
     {
         var dir = Temp();
         using var hub = new Hub(18520);
-        Assert.Equal(0, (await Pair(dir, hub.Url, await hub.Code())).Item1);
+        Assert.Equal(0, await Pair(dir, hub.Url, await hub.Code()));
         var profile = File.ReadAllText(Path.Combine(dir, "hub-agent.json"));
         Assert.Equal(hub.Url + "/", J.S(JsonNode.Parse(profile), "url"));
         Assert.Equal("agent", J.S((await hub.Admin("/admin/state"))["devices"]![J.S(JsonNode.Parse(profile), "token")], "kind"));
         var second = await hub.Code();
-        Assert.NotEqual(0, (await Pair(dir, hub.Url, second)).Item1);
+        Assert.NotEqual(0, await Pair(dir, hub.Url, second));
         Assert.NotNull((await hub.Admin("/admin/state"))["codes"]![second]); // refused before asking the hub
         Assert.Equal(profile, File.ReadAllText(Path.Combine(dir, "hub-agent.json")));
     }
@@ -81,17 +93,12 @@ public class AgentTests
         async Task Until(Func<Task<bool>> done) { for (var i = 0; i < 300 && !await done(); i++) await Task.Delay(200); }
         using var hub = new Hub(18522);
         File.WriteAllText(Path.Combine(hub.Dir, "feed", "app-1.0.0-full.nupkg"), "package-bytes");
-        using var host = Run(dir, "Reminder.Host.dll", "--data-dir", dir, "--port", "18521");
-        _ = host.StandardOutput.ReadToEndAsync();
+        var (host, local) = await Host(dir, 18521);
         Process? agent = null;
         try
         {
-            var connection = Path.Combine(dir, "connection.json");
-            await Until(() => Task.FromResult(File.Exists(connection)));
-            using var local = new HttpClient { BaseAddress = new Uri(J.S(JsonNode.Parse(File.ReadAllText(connection)), "url")) };
-            local.DefaultRequestHeaders.Authorization = new("Bearer", J.S(JsonNode.Parse(File.ReadAllText(connection)), "token"));
             var reminder = JsonNode.Parse(await (await local.PostAsJsonAsync("/api/demo", new JsonObject { ["kind"] = "input" })).Content.ReadAsStringAsync())!;
-            Assert.Equal(0, (await Pair(dir, hub.Url, await hub.Code())).Item1);
+            Assert.Equal(0, await Pair(dir, hub.Url, await hub.Code()));
             var op = J.S(await hub.Admin("/admin/operations", new JsonObject { ["action"] = "ack", ["thread_id"] = J.S(reminder, "session_id"), ["body"] = new JsonObject { ["event_id"] = J.S(reminder, "id") } }), "id");
             var token = J.S(JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json"))), "token");
             await hub.Admin("/api/settings", new JsonObject { ["presence_mode"] = "away" }, token); // as the hub's page sets them
@@ -117,6 +124,7 @@ public class AgentTests
             agent?.Kill(true);
             agent?.Dispose();
             host.Kill(true);
+            local.Dispose();
         }
     }
 
@@ -125,14 +133,9 @@ public class AgentTests
     {
         var dir = Temp();
         using var hub = new Hub(18527);
-        using var host = Run(dir, "Reminder.Host.dll", "--data-dir", dir, "--port", "18526");
-        _ = host.StandardOutput.ReadToEndAsync();
+        var (host, local) = await Host(dir, 18526);
         try
         {
-            var connection = Path.Combine(dir, "connection.json");
-            for (var i = 0; i < 150 && !File.Exists(connection); i++) await Task.Delay(200);
-            using var local = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18526") };
-            local.DefaultRequestHeaders.Authorization = new("Bearer", J.S(JsonNode.Parse(File.ReadAllText(connection)), "token"));
             Task<HttpResponseMessage> Pair(string code) => local.PostAsJsonAsync("/api/hub/pair", new JsonObject { ["url"] = hub.Url, ["code"] = code });
             Assert.Equal(HttpStatusCode.BadRequest, (await Pair(await hub.Code("agent"))).StatusCode);
             Assert.True(J.B(JsonNode.Parse(await (await Pair(await hub.Code("desktop"))).EnsureSuccessStatusCode().Content.ReadAsStringAsync()), "paired"));
@@ -141,7 +144,7 @@ public class AgentTests
             var token = J.S(JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "hub-agent.json"))), "token");
             Assert.Equal("desktop", J.S((await hub.Admin("/admin/state"))["devices"]![token], "kind"));
         }
-        finally { host.Kill(true); }
+        finally { host.Kill(true); local.Dispose(); }
     }
 
     [Fact]
