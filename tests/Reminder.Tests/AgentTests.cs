@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Reminder.Core;
 
-public class AgentTests
+public sealed class AgentTests : IDisposable
 {
     // The hub stand-in program (stubs/Hub.cs) on 127.0.0.1:port, keeping its state in `Dir`; driven through /admin.
     sealed class Hub : IDisposable
@@ -33,7 +33,9 @@ public class AgentTests
         public void Dispose() { process.Kill(true); process.WaitForExit(); process.Dispose(); http.Dispose(); }
     }
 
-    static string Temp() => Directory.CreateTempSubdirectory("agent-test-").FullName;
+    static readonly List<string> dirs = [];
+    static string Temp() { var dir = Directory.CreateTempSubdirectory("agent-test-").FullName; dirs.Add(dir); return dir; }
+    public void Dispose() { foreach (var dir in dirs) Directory.Delete(dir, true); dirs.Clear(); }
 
     // A program from the build output, on the data dir `dir` (and a Codex home inside it).
     static Process Run(string dir, string dll, params string[] args)
