@@ -93,6 +93,14 @@ public sealed class DesktopTests : IDisposable
         await Until(() => lifetime.ShutDown);
     }
 
+    // The desktop program itself in a virtual display, as the README runs it on a machine without one.
+    private static Process Desktop(params string[] args)
+    {
+        var start = new ProcessStartInfo("xvfb-run");
+        foreach (var arg in (string[])["-a", "dbus-run-session", Path.Combine(AppContext.BaseDirectory, "Reminder.Desktop"), .. args]) start.ArgumentList.Add(arg);
+        return Process.Start(start)!;
+    }
+
     private static async Task Until(Func<bool> condition, int seconds = 10)
     {
         for (var end = J.Now + seconds; !condition(); await Task.Delay(100))
@@ -151,6 +159,31 @@ public sealed class DesktopTests : IDisposable
             await Until(() => center.IsVisible, 15); // the running desktop, at its next poll
         }
         finally { await Quit(app, lifetime); }
+    }
+
+    [Fact]
+    public async Task CapturePreviewWritesTheSampleViewsAsPngAndJson()
+    {
+        using var _ = await Host();
+        var folder = Path.Combine(data, "capture");
+        using var desktop = Desktop("--design-review", "--capture-preview", folder);
+        try { await Until(() => File.Exists(Path.Combine(folder, "desktop-reminder.png")), 90); }
+        finally { desktop.Kill(true); }
+        Assert.True(J.B(JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "layout.json"))), "ready"));
+        Assert.Equal("shared-blazor", J.S(JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "webview-layout.json"))), "renderer"));
+        Assert.True(new FileInfo(Path.Combine(folder, "native-shell-only.png")).Length > 0);
+    }
+
+    [Fact]
+    public async Task SmokeTrayChecksTheMenuThenQuitsWithTheHost()
+    {
+        using var _ = await Host();
+        using var desktop = Desktop("--smoke-tray");
+        try { Assert.True(desktop.WaitForExit(90_000)); }
+        finally { desktop.Kill(true); }
+        var report = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "diagnostics", "native-tray-smoke.json")));
+        Assert.True(J.B(report, "passed"), report!.ToJsonString());
+        Assert.True(host!.WaitForExit(10_000));
     }
 
     [AvaloniaFact]

@@ -201,6 +201,7 @@ public sealed class AgentTests : IDisposable
             await Task.Delay(50, token);
             if (J.S(body, "text") == "refused") throw new HttpRequestException("bad request", null, HttpStatusCode.BadRequest);
             if (J.S(body, "text") == "down") throw new HttpRequestException("down");
+            if (J.S(body, "event_id") == "gone") throw new HttpRequestException("not found", null, HttpStatusCode.NotFound);
             return new JsonObject { ["ran"] = path };
         }
         var executor = new HubCommandExecutor(dir, Local);
@@ -213,6 +214,7 @@ public sealed class AgentTests : IDisposable
         Assert.Equal(new[] { "/api/tasks/t%201/control/approval", "/api/events/e1/snooze" }, calls.Skip(1));
         Assert.Equal("rejected", J.S(await executor.Execute(Op("4", "delete"), default), "outcome"));
         Assert.Equal("rejected", J.S(await executor.Execute(Op("5", "send", new() { ["text"] = "refused" }), default), "outcome"));
+        Assert.Equal("rejected", J.S(await executor.Execute(Op("7", "ack", new() { ["event_id"] = "gone" }), default), "outcome"));
         await Assert.ThrowsAsync<HttpRequestException>(() => executor.Execute(Op("6", "send", new() { ["text"] = "down" }), default));
         calls.Clear();
         var restarted = new HubCommandExecutor(dir, Local);

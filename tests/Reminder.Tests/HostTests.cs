@@ -256,7 +256,7 @@ public sealed class HostTests : IDisposable
         var stop = N("""{"hook_event_name":"Stop","session_id":"s","turn_id":"t","cwd":"C:\\work\\shop\\","last_assistant_message":"done"}""")!;
         Assert.Equal(("complete", "shop", "done"), (J.S(stop, "kind"), J.S(stop, "project"), J.S(stop, "message")));
         var approval = N("""{"hook_event_name":"PermissionRequest","session_id":"s","turn_id":"t","tool_name":"Bash","tool_use_id":"c1"}""")!;
-        Assert.Equal(("approval", "c1"), (J.S(approval, "kind"), J.S(approval, "occurrence_id")));
+        Assert.Equal(("approval", "c1", "未命名项目"), (J.S(approval, "kind"), J.S(approval, "occurrence_id"), J.S(approval, "project")));
         var input = N("""{"hook_event_name":"PreToolUse","session_id":"s","turn_id":"t","tool_name":"request_user_input","tool_input":{"questions":[{"question":"A?"},{"title":"B?"}]}}""")!;
         Assert.Equal(("input", "A?\nB?"), (J.S(input, "kind"), J.S(input, "message")));
         Assert.NotEqual("", J.S(input, "occurrence_id"));
