@@ -186,13 +186,10 @@ sealed class BridgeServer : IDisposable
                         resolved = answer["id"];
                         break;
                     case "approval":
-                        // As Codex does: the approved command runs (a declined one is recorded as declined) and the turn goes on.
                         var asked = gate.Snapshot()["pending"]!.AsArray().FirstOrDefault(p => p!["request_id"]?.ToJsonString() == body["request_id"]?.ToJsonString());
                         resolved = gate.Approve(body)["id"];
-                        var decision = J.S(body, "decision");
-                        CodexStub.Item(home, Thread, new() { ["type"] = "commandExecution", ["id"] = J.S(asked, "item_id"), ["command"] = J.S(asked, "command"), ["status"] = decision == "accept" ? "completed" : "declined" }, active);
-                        if (decision == "cancel") CodexStub.Finish(home, Thread, "interrupted", null);
-                        else replying = (active, J.Now + 1.5, decision == "accept" ? "命令已执行。" : "已按你的决定跳过该命令。");
+                        if (CodexStub.Decide(home, Thread, active, J.S(asked, "item_id"), J.S(asked, "command"), J.S(body, "decision")) is { } reply)
+                            replying = (active, J.Now + 1.5, reply);
                         break;
                     case "interrupt":
                         gate.Interrupt(body);

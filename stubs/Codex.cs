@@ -157,6 +157,16 @@ static class CodexStub
         Touch(home, thread);
     }
 
+    // A command approval decided: the command runs (a declined one is recorded as declined); cancel interrupts the turn,
+    // otherwise the turn goes on and this is the reply it ends with.
+    public static string? Decide(string home, string thread, string turn, string itemId, string command, string decision)
+    {
+        Item(home, thread, new() { ["type"] = "commandExecution", ["id"] = itemId, ["command"] = command, ["status"] = decision == "accept" ? "completed" : "declined" }, turn);
+        if (decision != "cancel") return decision == "accept" ? "命令已执行。" : "已按你的决定跳过该命令。";
+        Finish(home, thread, "interrupted", null);
+        return null;
+    }
+
     public static void Finish(string home, string thread, string status, string? reply)
     {
         if (status is not ("completed" or "failed" or "interrupted")) throw new ArgumentException("status must be completed, failed or interrupted");

@@ -216,16 +216,8 @@ public sealed class IpcOwner(string home, string[] threads)
                 var decision = JsonHelper.GetString(p, "decision");
                 if (decision is not ("accept" or "decline" or "cancel")) throw new ArgumentException("invalid-decision");
                 approvals.RemoveAll(a => a["id"]?.ToJsonString() == approval["id"]?.ToJsonString());
-                using (var history = Open("thread_history_1.sqlite"))
-                    Store.Execute(history, "INSERT INTO thread_items VALUES ($0,$1,$2,'commandExecution',$3,(SELECT coalesce(max(rollout_ordinal),0)+1 FROM thread_items WHERE thread_id=$0))",
-                        thread, turn, JsonHelper.GetString(approval["params"], "itemId"), new JsonObject
-                        {
-                            ["type"] = "commandExecution", ["id"] = JsonHelper.GetString(approval["params"], "itemId"),
-                            ["command"] = JsonHelper.GetString(approval["params"], "command"),
-                            ["status"] = decision == "accept" ? "completed" : "declined"
-                        }.ToJsonString());
-                if (decision == "cancel") CodexStub.Finish(home, thread, "interrupted", null);
-                else Continue(thread, turn, decision == "accept" ? "命令已执行。" : "已按你的决定跳过该命令。");
+                if (CodexStub.Decide(home, thread, turn, JsonHelper.GetString(approval["params"], "itemId"), JsonHelper.GetString(approval["params"], "command"), decision) is { } reply)
+                    Continue(thread, turn, reply);
                 return [];
             case "thread-follower-interrupt-turn":
                 if (active == null || JsonHelper.GetString(p, "expectedTurnId") != turn) throw new ArgumentException("turn-not-active");
