@@ -178,7 +178,7 @@ public sealed class LocalClient : IDisposable
         var info = ComponentLaunch.For(host);
         info.ArgumentList.Add("--port");
         info.ArgumentList.Add(new Uri(Url).Port.ToString(CultureInfo.InvariantCulture));
-        Process.Start(info);
+        Process.Start(info)?.Dispose();
         for (var i = 0; i < 30; i++)
         {
             await Task.Delay(300);

@@ -80,6 +80,7 @@ internal static class UI {
             try
             {
                 await action();
+                button.Content = Label(text, style);
             }
             catch (Exception error)
             {

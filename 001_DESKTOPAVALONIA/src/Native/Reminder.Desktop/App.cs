@@ -139,7 +139,12 @@ public class App : Avalonia.Application
         center.IdleChanged += () => reminder.IsPassive = !center.IsVisible;
         center.ModeChanged += async mode =>
         {
-            try { await client.Mode(mode); } catch {}
+            try { await client.Mode(mode); }
+            catch (Exception failure)
+            {
+                var box = new Window { Title = "切换提醒模式失败", Width = 440, Height = 170, Content = UI.Box(UI.Text(failure.Message), "#FFFFFF") };
+                await box.ShowDialog(center);
+            }
         };
         center.ServiceChanged += async command =>
         {
@@ -218,6 +223,7 @@ public class App : Avalonia.Application
             if (polling) return;
             polling = true;
             try { await client.Poll(); }
+            catch {}
             finally { polling = false; }
         };
         updateTimer = new() { Interval = TimeSpan.FromHours(24) };
