@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -141,6 +142,12 @@ public sealed class HostTests : IDisposable
 
     [Fact] // H10
     public void DueReminderReachesTheDesktopOnce()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE"); // a decimal comma: stored times still read as written
+        try { DueReminder(); } finally { CultureInfo.CurrentCulture = culture; }
+    }
+    private void DueReminder()
     {
         using var engine = new Engine(Data);
         engine.UpdateSettings(new JsonObject { ["sound_enabled"] = false });

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -15,7 +16,7 @@ public static class JsonHelper
     public static double Now=>DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0;
     public static string GetString(this JsonNode? n,string key,string fallback="")=>n?[key]?.ToString()??fallback;
     public static double GetNumber(this JsonNode? n,string key,double fallback=0)=>
-        double.TryParse(n?[key]?.ToString(),out var v)?v:fallback;
+        double.TryParse(n?[key]?.ToString(),CultureInfo.InvariantCulture,out var v)?v:fallback;
     public static bool GetBool(this JsonNode? n,string key,bool fallback=false)=>
         bool.TryParse(n?[key]?.ToString(),out var v)?v:fallback;
     public static JsonArray Array(IEnumerable<JsonNode?> nodes)=>
