@@ -147,6 +147,16 @@ public class BridgeTests
         log.BeginSession("s2");
         Assert.Equal("previous_bridge_stopped", J.S(log.Get(id), "reason"));
         Assert.True(log.Reserve("s2", "approval", Body("decline")).New);
+
+        var send = Body("");
+        send["turn_id"] = "";
+        var sent = J.S(log.Reserve("s2", "send", send).Record, "operation_id");
+        log.Transition(sent, "rpc_accepted", "written_to_codex", "reserved");
+        JsonObject Started(string turn) => new() { ["method"] = "turn/started", ["params"] = new JsonObject { ["threadId"] = Thread, ["turn"] = new JsonObject { ["id"] = turn } } };
+        log.Observe("s2", Started("t2")); // the turn the send started
+        Assert.Equal(("rpc_accepted", "t2"), (J.S(log.Get(sent), "status"), J.S(log.Get(sent), "turn_id")));
+        log.Observe("s2", Started("t3"));
+        Assert.Equal("another_turn_started_no_replay", J.S(log.Get(sent), "reason"));
     }
 
     [Fact]

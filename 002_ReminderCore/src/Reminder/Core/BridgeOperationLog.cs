@@ -177,6 +177,7 @@ public sealed class BridgeOperationLog
                     (status, reason) = JsonHelper.GetString(row, "action") == "interrupt" && JsonHelper.GetString(p?["turn"], "status") == "interrupted"
                         ? ("interrupted", "matching_turn_interrupted")
                         : ("turn_ended", "turn_ended_without_operation_confirmation");
+                else if (method == "turn/started" && JsonHelper.GetString(row, "action") == "send" && JsonHelper.GetString(row, "turn_id") == "") Store.Execute(db, "UPDATE bridge_operations SET turn_id=$0 WHERE operation_id=$1", JsonHelper.GetString(p?["turn"], "id"), JsonHelper.GetString(row, "operation_id"));
                 else if (method == "turn/started" && JsonHelper.GetString(row, "action") != "restrict-settings" && JsonHelper.GetString(row, "turn_id") != JsonHelper.GetString(p?["turn"], "id")) (status, reason) = ("turn_ended", "another_turn_started_no_replay");
                 if (status != "") Change(db, JsonHelper.GetString(row, "operation_id"), status, reason);
             }
