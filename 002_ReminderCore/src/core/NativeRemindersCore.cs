@@ -274,7 +274,7 @@ public static class NativeReminderProjection
             .GroupBy(t => JsonHelper.GetString(t, "turnId", JsonHelper.GetString(t, "id"))).Select(g => g.Last()).Select(t =>
             {
                 var start = JsonHelper.GetNumber(t, "turnStartedAtMs", 0) / 1000;
-                var duration = JsonHelper.GetNumber(t, "durationMs", 0) / 1000;
+                var duration = JsonHelper.GetNumber(t, "durationMs", -1) / 1000;
                 return new JsonObject { ["turn_id"] = JsonHelper.GetString(t, "turnId", JsonHelper.GetString(t, "id")), ["status"] = JsonHelper.GetString(t, "status"),
                     ["started_at"] = start,
                     ["ended_at"] = JsonHelper.GetString(t, "status") == "inProgress" ? 0 :

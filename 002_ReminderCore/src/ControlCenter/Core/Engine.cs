@@ -345,7 +345,7 @@ public sealed class Engine : ITaskWorkspace, IDisposable
                     Process.Start(new ProcessStartInfo("/usr/bin/paplay", sound)
                     {
                         UseShellExecute = false, CreateNoWindow = true
-                    });
+                    })?.Dispose();
                 else throw new PlatformNotSupportedException("本平台提示音组件不可用；小窗提醒仍工作");
             }
             lock (statusLock) { status["last_sound_at"] = JsonHelper.Now; status["sound_error"] = null; }

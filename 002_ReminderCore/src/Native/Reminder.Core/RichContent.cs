@@ -149,9 +149,12 @@ public static class RichContent
                     result.Append("<code>").Append(E(code.Content)).Append("</code>");
                     break;
                 case EmphasisInline emphasis:
-                    string tag = emphasis.DelimiterChar == '~'
-                        ? "del"
-                        : emphasis.DelimiterCount >= 2 ? "strong" : "em";
+                    string tag = emphasis.DelimiterChar switch
+                    {
+                        '~' => emphasis.DelimiterCount >= 2 ? "del" : "sub",
+                        '^' => "sup", '+' => "ins", '=' => "mark",
+                        _ => emphasis.DelimiterCount >= 2 ? "strong" : "em"
+                    };
                     result.Append('<').Append(tag).Append('>');
                     Inlines(emphasis, result, resolveImage);
                     result.Append("</").Append(tag).Append('>');
