@@ -12,16 +12,16 @@ public sealed class DesktopBridgeClient : IDisposable
     private readonly HttpClient http;
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly object sync = new();
-    private string fc;
+    private string dataDir;
     private BridgeOperationLog? journal;
     private JsonObject state = Unavailable("实验桥接尚未连接；请在 Codex 中回答、审批或中止");
     private double observed;
     public DesktopBridgeClient(string dataDir)
     {
-        fc = dataDir;
+        this.dataDir = dataDir;
         http = new(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) { Timeout = TimeSpan.FromSeconds(12) };
     }
-    private string JournalPath => Path.Combine(fc, "experimental-bridge", "client-operations.sqlite3");
+    private string JournalPath => Path.Combine(dataDir, "experimental-bridge", "client-operations.sqlite3");
     private BridgeOperationLog Journal
     {
         get
@@ -48,7 +48,7 @@ public sealed class DesktopBridgeClient : IDisposable
 
     internal (Uri endpoint, string token) Configuration()
     {
-        var path = Path.Combine(fc, "experimental-bridge", "connection.json");
+        var path = Path.Combine(dataDir, "experimental-bridge", "connection.json");
         UpdateTrust.RejectLinks(path);
         if (new FileInfo(path).Length > 16_000) throw new IOException();
         var node = JsonNode.Parse(File.ReadAllText(path));
