@@ -14,7 +14,7 @@ public static class DesignSamples
             var waiting = i is 1 or 2;
             tasks.Add(new JsonObject { ["id"] = "design-" + i, ["title"] = titles[i], ["machine"] = machines[i], ["account"] = i % 2 == 0 ? "账号 A" : "账号 B", ["project"] = "hotel_hub_v3", ["status"] = waiting ? "waiting" : i == 5 ? "completed" : "running", ["brief"] = "检查未知订单状态的兼容处理，保持既有日历房接口与订单行为兼容。", ["preview"] = new[] { "正在运行离线测试…", "有一个兼容方案需要你选择", "有一项操作等待审批", "正在检查接口调用位置", "正在比对实现和测试", "结果待查看" }[i], ["updated_at"] = JsonHelper.Now - 8, ["started_at"] = JsonHelper.Now - 720, ["turn_id"] = "sample", ["waiting"] = waiting ? new JsonObject { ["id"] = "sample-question", ["kind"] = i == 1 ? "input" : "approval", ["text"] = "订单结果暂时未知时，采用哪种处理方案？", ["options"] = new JsonArray(new JsonObject { ["label"] = "保持待确认，后续查询（建议）" }, new JsonObject { ["label"] = "记录异常，转人工处理" }, new JsonObject { ["label"] = "补充说明" }) } : null });
         }
-        return new JsonObject { ["now"] = JsonHelper.Now, ["tasks"] = tasks, ["events"] = SampleReminders(), ["settings"] = Store.Defaults, ["deliveries"] = new JsonArray(), ["source"] = new JsonObject { ["available"] = true, ["label"] = "设计预览 · 示例数据" }, ["runtime"] = new JsonObject { ["effective_presence"] = "attended", ["version"] = "0.9.4" } };
+        return new JsonObject { ["now"] = JsonHelper.Now, ["tasks"] = tasks, ["events"] = SampleReminders(), ["settings"] = Store.Defaults, ["deliveries"] = new JsonArray(), ["source"] = new JsonObject { ["available"] = true, ["label"] = "设计预览 · 示例数据" }, ["runtime"] = new JsonObject { ["effective_presence"] = "attended", ["version"] = AppVersion.Value } };
     }
     private static JsonArray SampleReminders() => new(new[]
     {

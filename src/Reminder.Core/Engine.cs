@@ -31,7 +31,7 @@ public sealed class Engine : ITaskWorkspace, IDisposable
     private readonly object statusLock = new();
     private readonly JsonObject status = new()
     {
-        ["version"] = "0.9.4", ["backend"] = "C# / .NET 10", ["desktop_running"] = false,
+        ["version"] = AppVersion.Value, ["backend"] = "C# / .NET 10", ["desktop_running"] = false,
         ["phone_channel"] = "simulated", ["started_at"] = JsonHelper.Now, ["effective_presence"] = "attended"
     };
 

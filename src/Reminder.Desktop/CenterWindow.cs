@@ -143,7 +143,7 @@ public sealed class CenterWindow:Window
     public async Task VerifyQueue(string id)
     {
         if(id!="01a1621d-abfd-7df2-a14f-d6ed59169369"||client.Review||client.HubDeviceId!="")throw new ArgumentException("Only the original local desktop test chat is authorized");
-        var diagnostics=Path.Combine(Paths.Data,"diagnostics","native-send-cycle-0.9.4.json");
+        var diagnostics=Path.Combine(Paths.Data,"diagnostics","native-send-cycle-"+AppVersion.Value+".json");
         if(File.Exists(diagnostics))
         {
             var earlier=J.S(JsonNode.Parse(File.ReadAllText(diagnostics)),"phase","");
@@ -151,7 +151,7 @@ public sealed class CenterWindow:Window
         }
         var marker="DESKTOP_SHELL_SEND_"+Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
         var submissionId=Guid.NewGuid().ToString();
-        JsonObject report=new(){["thread_id"]=id,["marker"]=marker,["submission_id"]=submissionId,["phase"]="submitting",["native_client_version"]="0.9.4"};
+        JsonObject report=new(){["thread_id"]=id,["marker"]=marker,["submission_id"]=submissionId,["phase"]="submitting",["native_client_version"]=AppVersion.Value};
         J.WriteAtomic(diagnostics,report);
         var queued=await client.Call("/api/tasks/"+Uri.EscapeDataString(id)+"/send",new JsonObject{["text"]="仅回复标记 "+marker+"，不调用工具、不修改文件。",["submission_id"]=submissionId});
         report["queue"]=queued.DeepClone();

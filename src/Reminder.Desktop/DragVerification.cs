@@ -27,7 +27,7 @@ internal static class DragVerification{
   timer.Start();
   return timer;
   void Write(bool passed)=>J.WriteAtomic(path,new JsonObject{
-   ["version"]="0.9.4",
+   ["version"]=AppVersion.Value,
    ["started_at"]=started,
    ["checked_at"]=J.Now,
    ["passed"]=passed,

@@ -127,7 +127,7 @@ internal static class DesktopSmoke
 public sealed class DesktopUpdates
 {
     private LocalClient client; private Func<bool> hidden; private readonly SemaphoreSlim gate = new(1, 1);
-    private readonly JsonObject status = new() { ["phase"] = "unconfigured", ["current_version"] = "0.9.4", ["message"] = "尚未配置本地更新源" };
+    private readonly JsonObject status = new() { ["phase"] = "unconfigured", ["current_version"] = AppVersion.Value, ["message"] = "尚未配置本地更新源" };
     private Velopack.UpdateManager? manager; private Velopack.UpdateInfo? available; private int downloadProgress; private double lastCheck;
     public DesktopUpdates(LocalClient client, Func<bool> hidden) { this.client = client; this.hidden = hidden; }
     public static Velopack.UpdateManager FromPolicy()

@@ -61,7 +61,7 @@ public class Program
     app.UseAntiforgery();
     app.MapStaticAssets();
     app.MapGet("/app.css", () => Results.Redirect("/_content/Reminder.Ui/app.css"));
-    app.MapGet("/api/health", () => new { ok = true, name = "codex-reminder", version = "0.9.4", backend = "C#", stable_hub = true, protocol = 1, desktop_shell = 1 });
+    app.MapGet("/api/health", () => new { ok = true, name = "codex-reminder", version = AppVersion.Value, backend = "C#", stable_hub = true, protocol = 1, desktop_shell = 1 });
     app.MapGet("/api/state", (Engine e) => e.Snapshot());
     app.MapPost("/api/updates/status", (Engine e, JsonObject body) => { e.UpdateStatus(body); return new { ok = true }; });
     app.MapPost("/api/updates/{action}", (Engine e, string action) =>
@@ -121,7 +121,7 @@ public class Program
     });
     app.MapPost("/api/shutdown", (Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime) => { lifetime.StopApplication(); return new { ok = true }; });
     app.MapRazorComponents<Reminder.Ui.Components.App>().AddInteractiveServerRenderMode();
-    app.Lifetime.ApplicationStarted.Register(() => J.WriteAtomic(connectionPath, new JsonObject { ["url"] = url, ["token"] = token, ["backend"] = "C#", ["version"] = "0.9.4" }));
+    app.Lifetime.ApplicationStarted.Register(() => J.WriteAtomic(connectionPath, new JsonObject { ["url"] = url, ["token"] = token, ["backend"] = "C#", ["version"] = AppVersion.Value }));
     await app.RunAsync();
   }
   internal static JsonObject Ingest(Engine e, string kind) => e.Store.Ingest(new JsonObject

@@ -50,7 +50,7 @@ public class Home : ComponentBase, IAsyncDisposable
         builder.OpenElement(4, "div");
         builder.AddAttribute(5, "class", "task-center " + (Desktop ? "desktop-layout" : Mobile ? "mobile-layout" : "web-layout") + " " + (mobileDetail ? "show-detail" : ""));
         builder.AddAttribute(6, "data-renderer", "shared-blazor");
-        builder.AddAttribute(7, "data-version", "0.9.4");
+        builder.AddAttribute(7, "data-version", AppVersion.Value);
         BuildSidebar(builder);
         builder.AddMarkupContent(117, "\r\n    ");
         BuildHeader(builder);
@@ -250,7 +250,7 @@ public class Home : ComponentBase, IAsyncDisposable
         builder.OpenElement(141, "button");
         builder.AddAttribute(142, "class", "prototype");
         builder.AddAttribute(143, "onclick", OnClick(() => dialog = "updates"));
-        builder.AddContent(144, Review ? "设计预览 · 示例" : "本地版本 0.9.4");
+        builder.AddContent(144, Review ? "设计预览 · 示例" : "本地版本 " + AppVersion.Value);
         builder.CloseElement();
         builder.CloseElement();
     }
@@ -764,7 +764,7 @@ public class Home : ComponentBase, IAsyncDisposable
             builder.AddAttribute(474, "class", "update-version");
             builder.AddMarkupContent(475, "当前版本 ");
             builder.OpenElement(476, "strong");
-            builder.AddContent(477, "0.9.4");
+            builder.AddContent(477, AppVersion.Value);
             builder.CloseElement();
             builder.CloseElement();
             builder.OpenElement(478, "p");
