@@ -48,13 +48,13 @@ class Program {
                         using var response = await local
                             .GetAsync(J.S(connection, "url").TrimEnd('/') + url, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
                         response.EnsureSuccessStatusCode();
-                        if (response.Content.Headers.ContentLength is > 10_485_760) continue;
+                        if (response.Content.Headers.ContentLength is > ImageStore.MaximumBytes) continue;
                         await using var input = await response.Content.ReadAsStreamAsync(cancel.Token);
                         using var output = new MemoryStream();
                         byte[] buffer = new byte[81920];
                         int read;
                         while ((read = await input.ReadAsync(buffer, cancel.Token)) > 0) {
-                            if (output.Length + read > 10_485_760) throw new IOException();
+                            if (output.Length + read > ImageStore.MaximumBytes) throw new IOException();
                             output.Write(buffer, 0, read);
                         }
                         var bytes = output.ToArray();

@@ -15,7 +15,7 @@ public sealed class BridgeOperationLog
     private const string Columns = "operation_id,session_id,thread_id,action,turn_id,item_id,request_id,status,reason,created_at,updated_at";
     private readonly object sync = new();
 
-    public BridgeOperationLog(string path, Func<double>? clock = null, string threadId = "01a1621d-abfd-7df2-a14f-d6ed59169369")
+    public BridgeOperationLog(string path, Func<double>? clock = null, string threadId = DesktopBridgeClient.TestThread)
     {
         if (!Guid.TryParseExact(threadId, "D", out _)) throw new ArgumentException("Invalid conversation ID");
         this.threadId = threadId;
@@ -190,7 +190,7 @@ public sealed class BridgeOperationLog
         lock (sync)
         {
             using var db = Open(true);
-            var row = Public(Store.Query(db, "SELECT operation_id,session_id,thread_id,action,turn_id,item_id,request_id,status,reason,created_at,updated_at FROM bridge_operations WHERE operation_id=$0", id).SingleOrDefault() ?? throw new ArgumentException("Unknown operation_id"));
+            var row = Public(Store.Query(db, $"SELECT {Columns} FROM bridge_operations WHERE operation_id=$0", id).SingleOrDefault() ?? throw new ArgumentException("Unknown operation_id"));
             row["audit"] = JsonHelper.Array(Store.Query(db, "SELECT sequence,status,reason,occurred_at FROM bridge_audit WHERE operation_id=$0 ORDER BY sequence", id));
             return row;
         }
@@ -198,7 +198,7 @@ public sealed class BridgeOperationLog
 
     public JsonArray Recent()
     {
-        lock (sync) { using var db = Open(true); return JsonHelper.Array(Store.Query(db, "SELECT operation_id,session_id,thread_id,action,turn_id,item_id,request_id,status,reason,created_at,updated_at FROM bridge_operations ORDER BY created_at DESC,rowid DESC LIMIT 50").Select(Public)); }
+        lock (sync) { using var db = Open(true); return JsonHelper.Array(Store.Query(db, $"SELECT {Columns} FROM bridge_operations ORDER BY created_at DESC,rowid DESC LIMIT 50").Select(Public)); }
     }
 
     public void Synchronize(JsonObject record)
@@ -246,12 +246,12 @@ public sealed class BridgeOperationLog
 
     public static JsonObject Inspect(string path, bool checkIntegrity = true)
     {
-        var result = new JsonObject { ["experimental"] = true, ["ready"] = false, ["offline_inspection"] = true, ["replay_allowed"] = false, ["thread_id"] = "01a1621d-abfd-7df2-a14f-d6ed59169369", ["operations"] = new JsonArray() };
+        var result = new JsonObject { ["experimental"] = true, ["ready"] = false, ["offline_inspection"] = true, ["replay_allowed"] = false, ["thread_id"] = DesktopBridgeClient.TestThread, ["operations"] = new JsonArray() };
         CheckPath(path);
         if (!File.Exists(path)) return result;
         using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly }.ToString());
         db.Open();
-        result["operations"] = JsonHelper.Array(Store.Query(db, "SELECT operation_id,session_id,thread_id,action,turn_id,item_id,request_id,status,reason,created_at,updated_at FROM bridge_operations ORDER BY created_at DESC,rowid DESC LIMIT 50").Select(Public));
+        result["operations"] = JsonHelper.Array(Store.Query(db, $"SELECT {Columns} FROM bridge_operations ORDER BY created_at DESC,rowid DESC LIMIT 50").Select(Public));
         if (checkIntegrity) result["integrity"] = Store.Query(db, "PRAGMA quick_check").Single().First().Value?.ToString();
         return result;
     }

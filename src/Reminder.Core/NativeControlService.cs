@@ -29,7 +29,7 @@ public sealed class NativeControlService : IDisposable
 
     public NativeControlService(string dataDirectory,CodexSource source,Store store,
         Func<CancellationToken,Task<NativeSyncClient?>>? connector=null,Func<double>? retryClock=null,
-        string threadId="01a1621d-abfd-7df2-a14f-d6ed59169369",Action<string>? requireAuthorization=null,
+        string threadId=DesktopBridgeClient.TestThread,Action<string>? requireAuthorization=null,
         string? operationDataDirectory=null)
     {
         this.dataDirectory=dataDirectory;this.source=source;this.store=store;this.connector=connector;

@@ -45,7 +45,7 @@ public sealed class NativeSyncClient : IAsyncDisposable
         authorizeAction?.Invoke(action);
     }
     public NativeSyncClient(Stream transport, Action? mutationGuard = null, Func<double>? clock = null,
-        JsonObject? discovery = null, string threadId = "01a1621d-abfd-7df2-a14f-d6ed59169369",
+        JsonObject? discovery = null, string threadId = DesktopBridgeClient.TestThread,
         Action<string>? authorizeAction = null, bool observerOnly = false)
     {
         this.transport = transport;
@@ -261,7 +261,7 @@ public sealed class NativeSyncClient : IAsyncDisposable
     }
     public JsonObject RestrictedSettings(string mode)
     {
-        if (ThreadId != "01a1621d-abfd-7df2-a14f-d6ed59169369")
+        if (ThreadId != DesktopBridgeClient.TestThread)
             throw new ArgumentException("测试权限设置仅允许专用验证会话");
         lock (sync)
         {

@@ -142,7 +142,7 @@ public sealed class CenterWindow:Window
 
     public async Task VerifyQueue(string id)
     {
-        if(id!="01a1621d-abfd-7df2-a14f-d6ed59169369"||client.Review||client.HubDeviceId!="")throw new ArgumentException("Only the original local desktop test chat is authorized");
+        if(id!=DesktopBridgeClient.TestThread||client.Review||client.HubDeviceId!="")throw new ArgumentException("Only the original local desktop test chat is authorized");
         var diagnostics=Path.Combine(Paths.Data,"diagnostics","native-send-cycle-"+AppVersion.Value+".json");
         if(File.Exists(diagnostics))
         {

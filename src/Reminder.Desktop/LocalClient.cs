@@ -30,14 +30,14 @@ public sealed class LocalClient : IDisposable
         if (remote) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", hubToken);
         using var response = await (remote ? remoteHttp : http).SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
-        if (response.Content.Headers.ContentLength > 10_485_760) throw new IOException("图片过大");
+        if (response.Content.Headers.ContentLength > ImageStore.MaximumBytes) throw new IOException("图片过大");
         await using var input = await response.Content.ReadAsStreamAsync();
         await using var output = new MemoryStream();
         var buffer = new byte[81_920];
         int read;
         while ((read = await input.ReadAsync(buffer)) > 0)
         {
-            if (output.Length + read > 10_485_760) throw new IOException("图片过大");
+            if (output.Length + read > ImageStore.MaximumBytes) throw new IOException("图片过大");
             output.Write(buffer, 0, read);
         }
         output.Position = 0;

@@ -150,7 +150,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void ConversationStateAndRequestsMustHaveTheShapeTheClientReads()
     {
-        const string thread = "01a1621d-abfd-7df2-a14f-d6ed59169369";
+        const string thread = CodexStub.TestThread;
         void Check(string extra, string id = thread) => NativeSyncCompatibility.RequireState(JsonNode.Parse(
             "{\"id\":\"" + id + "\",\"currentPermissions\":{},\"threadRuntimeStatus\":{\"type\":\"idle\"}" + extra + "}")!.AsObject(), thread);
         Check(""","turns":[],"requests":[{"id":7,"method":"m","params":{}},{"id":"x","method":"m","params":{}}]""");
@@ -183,7 +183,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void TheGateRefusesAnswersAndApprovalsThatDoNotMatchTheOpenRequest()
     {
-        const string thread = "01a1621d-abfd-7df2-a14f-d6ed59169369";
+        const string thread = CodexStub.TestThread;
         var now = 100.0;
         var gate = new DesktopControlGate(thread, () => now);
         gate.Connected();
@@ -213,7 +213,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void AccessRefusesActionsOnceTheSourceAccountChanges()
     {
-        const string thread = "01a1621d-abfd-7df2-a14f-d6ed59169369";
+        const string thread = CodexStub.TestThread;
         var account = "a";
         var access = new NativeConversationAccess(id => new JsonObject
         {
