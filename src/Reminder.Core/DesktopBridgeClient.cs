@@ -98,9 +98,8 @@ public sealed class DesktopBridgeClient : IDisposable
             {
                 try
                 {
-                    var refreshed = Journal;
                     var operation = await Request(config, $"/control/operations/{JsonHelper.GetString(record, "operation_id")}", null, token);
-                    refreshed.Synchronize(operation);
+                    Journal.Synchronize(operation);
                 }
                 catch (ArgumentException) { }
             }

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
-using Reminder.Core;
 namespace Reminder.Core;
 public sealed class Store
 {

@@ -89,13 +89,11 @@ public sealed class UpdateTrust
     {
         if (!connected || !JsonHelper.GetBool(state["source"], "available") || JsonHelper.Now - JsonHelper.GetNumber(state["source"], "last_sync_at") > 15) return "等待本机会话状态同步";
         if (bridgeConnected) return "实验桥接仍在连接，稍后再安装";
-        var nativeTasks = state["tasks"] as JsonArray ?? new JsonArray();
-        if (nativeTasks.OfType<JsonObject>().Any(t => JsonHelper.GetString(t["control"], "transport") == "native" && (t["control"]?["operations"] as JsonArray ?? new JsonArray()).Any(o => { string s = JsonHelper.GetString(o, "status"); return s is "reserved" or "dispatching" or "unknown"; }))) return "还有原生操作结果待核对，暂缓安装";
-        var deliveries = state["message_deliveries"] as JsonArray ?? new JsonArray(); if (deliveries.Any(m => m != null && MessageDelivery.Pending(m))) return "还有消息正在提交或等待原会话确认";
         var tasks = state["tasks"] as JsonArray ?? new JsonArray();
+        if (tasks.OfType<JsonObject>().Any(t => JsonHelper.GetString(t["control"], "transport") == "native" && (t["control"]?["operations"] as JsonArray ?? new JsonArray()).Any(o => { string s = JsonHelper.GetString(o, "status"); return s is "reserved" or "dispatching" or "unknown"; }))) return "还有原生操作结果待核对，暂缓安装";
+        var deliveries = state["message_deliveries"] as JsonArray ?? new JsonArray(); if (deliveries.Any(m => m != null && MessageDelivery.Pending(m))) return "还有消息正在提交或等待原会话确认";
         if (tasks.Any(t => JsonHelper.GetString(t, "status") is "running" or "waiting")) return "还有任务正在执行或等待处理";
-        var all = state["tasks"] as JsonArray ?? new JsonArray();
-        if (all.Any(t => JsonHelper.GetString(t, "status") is not ("completed" or "failed" or "interrupted"))) return "任务状态尚未确认，暂缓安装";
+        if (tasks.Any(t => JsonHelper.GetString(t, "status") is not ("completed" or "failed" or "interrupted"))) return "任务状态尚未确认，暂缓安装";
         var events = state["events"] as JsonArray ?? new JsonArray();
         if (events.Any(e => JsonHelper.GetString(e, "status") == "active")) return "有尚未处理的提醒";
         return hidden ? null : "关闭任务中心收起到托盘后自动安装";

@@ -58,7 +58,7 @@ public class App : Avalonia.Application
         return new(stream);
     }
 
-    private static async Task CaptureIfRequested(IClassicDesktopStyleApplicationLifetime desktop, Window center, Window reminder)
+    private static async Task CaptureIfRequested(IClassicDesktopStyleApplicationLifetime desktop, CenterWindow center, Window reminder)
     {
         var args = desktop.Args ?? Array.Empty<string>();
         var index = Array.IndexOf(args, "--capture-preview");
@@ -66,16 +66,15 @@ public class App : Avalonia.Application
         {
             index = Array.IndexOf(args, "--capture-conversation");
             var threadArg = Array.IndexOf(args, "--select-thread");
-            if (index < 0 || threadArg < 0 || threadArg + 1 >= args.Length || center is not CenterWindow native) return;
-            native.SelectTask(args[threadArg + 1]);
+            if (index < 0 || threadArg < 0 || threadArg + 1 >= args.Length) return;
+            center.SelectTask(args[threadArg + 1]);
         }
         if (index < 0 || index + 1 >= args.Length) return;
-        if (center is CenterWindow readyWindow)
-            for (var attempt = 0; attempt < 100 && !readyWindow.CaptureReady; attempt++) await Task.Delay(100);
-        if (args.Contains("--verify-queue") && center is CenterWindow queueCenter)
+        for (var attempt = 0; attempt < 100 && !center.CaptureReady; attempt++) await Task.Delay(100);
+        if (args.Contains("--verify-queue"))
         {
             var threadArg = Array.IndexOf(args, "--select-thread");
-            try { await queueCenter.VerifyQueue(args[threadArg + 1]); }
+            try { await center.VerifyQueue(args[threadArg + 1]); }
             catch (Exception queueError) { J.WriteAtomic(Path.Combine(Paths.Data, "diagnostics", "native-queue-smoke.json"), new JsonObject { ["error"] = J.Clean(queueError.Message, 300) }); }
         }
         await Task.Delay(1300);
@@ -84,14 +83,9 @@ public class App : Avalonia.Application
         var font = UI.Font;
         var matched = FontManager.Current.TryMatchCharacter('中', FontStyle.Normal, FontWeight.Normal, FontStretch.Normal, font, CultureInfo.GetCultureInfo("zh-CN"), out var typeface);
         J.WriteAtomic(Path.Combine(folder, "typography.json"), new JsonObject { ["declared"] = font.Name, ["matched"] = matched ? typeface.FontFamily.Name : "unavailable", ["scale"] = center.RenderScaling });
-        if (center is CenterWindow snapshotWindow) J.WriteAtomic(Path.Combine(folder, "layout.json"), snapshotWindow.LayoutSnapshot());
-        if (center is CenterWindow visualSnapshotWindow)
-        {
-            var json = Path.Combine(folder, "webview-layout.json");
-            var visualSnapshot = await visualSnapshotWindow.PageSnapshot();
-            J.WriteAtomic(json, visualSnapshot);
-        }
-        foreach (var (window, name) in new[] { ((Window)center, "native-shell-only.png"), (reminder, "desktop-reminder.png") })
+        J.WriteAtomic(Path.Combine(folder, "layout.json"), center.LayoutSnapshot());
+        J.WriteAtomic(Path.Combine(folder, "webview-layout.json"), await center.PageSnapshot());
+        foreach (var (window, name) in new[] { (center, "native-shell-only.png"), (reminder, "desktop-reminder.png") })
         {
             var size = window.ClientSize;
             using var bitmap = new RenderTargetBitmap(new PixelSize((int)size.Width, (int)size.Height), new(96, 96));
@@ -125,7 +119,7 @@ public class App : Avalonia.Application
             catch {}
         }) { AllowClose = false, Icon = CreateIcon() };
         var reminder = new ReminderWindow(client) { AllowClose = false, IsPassive = true };
-        var connectionWindow = null as ConnectionWindow;
+        ConnectionWindow? connectionWindow = null;
         var updates = new DesktopUpdates(client, () => !center.IsVisible);
         void OpenConnectionWindow()
         {

@@ -190,9 +190,7 @@ public sealed class DesktopUpdates
         {
             if (UpdateTrust.SecurityHold) { Hold(); return; }
             if (available == null || manager == null || manager.UpdatePendingRestart == null) return;
-            var snapshot = client.State; var connected = client.Connected; var visible = hidden();
-            bool bridgeConnected = await BridgeConnected();
-            var blocker = UpdateTrust.ApplyBlocker(snapshot, connected, visible, bridgeConnected);
+            var blocker = UpdateTrust.ApplyBlocker(client.State, client.Connected, hidden(), await BridgeConnected());
             if (blocker != null) { status["phase"] = "deferred"; status["message"] = blocker; return; }
             var policy = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.Data, "updates", "policy.json")))!;
             var trust = new UpdateTrust(J.S(policy, "directory", ""), J.S(policy, "public_key", ""));
