@@ -38,9 +38,9 @@ class Program {
         async Task<JsonObject> Detail(string id, string? cursor = null) {
             var detail = await LocalJson("/api/tasks/" + Uri.EscapeDataString(id) +
                 (cursor == null ? "" : "?cursor=" + Uri.EscapeDataString(cursor)));
-            foreach (var session in (detail["items"] as JsonArray ?? []).OfType<JsonObject>()) {
+            foreach (var item in (detail["items"] as JsonArray ?? []).OfType<JsonObject>()) {
                 var blobs = new JsonArray();
-                foreach (var image in (session["images"] as JsonArray ?? []).OfType<JsonObject>().Take(16)) {
+                foreach (var image in (item["images"] as JsonArray ?? []).OfType<JsonObject>().Take(16)) {
                     try {
                         string url = J.S(image, "url");
                         if (!System.Text.RegularExpressions.Regex.IsMatch(url, "^/media/image/[a-f0-9]{48}$")) continue;
@@ -68,14 +68,14 @@ class Program {
                         blobs.Add(new JsonObject {
                             ["source"] = J.S(image, "source"),
                             ["media_key"] = hash,
-                            ["attachment"] = !J.S(session, "text").Contains(J.S(image, "source"), StringComparison.Ordinal),
+                            ["attachment"] = !J.S(item, "text").Contains(J.S(image, "source"), StringComparison.Ordinal),
                         });
                     } catch { }
                 }
-                session.Remove("images");
-                session.Remove("attachments");
-                session.Remove("content_html");
-                session["image_blobs"] = blobs;
+                item.Remove("images");
+                item.Remove("attachments");
+                item.Remove("content_html");
+                item["image_blobs"] = blobs;
             }
             return detail;
         }

@@ -10,11 +10,11 @@ public sealed class Engine : ITaskWorkspace, IDisposable
     public Engine(string dataDir)
     {
         DataDir = dataDir;
-        Store = new(Path.Combine(dataDir, "reminders.sqlite3"), null);
-        Source = new(dataDir, null);
+        Store = new(Path.Combine(dataDir, "reminders.sqlite3"));
+        Source = new(dataDir);
         Bridge = new(dataDir);
-        Native = new(dataDir, Source, Store, null, null);
-        Reminders = new(dataDir, Source, Store, null, null);
+        Native = new(dataDir, Source, Store);
+        Reminders = new(dataDir, Source, Store);
         Messages = new(Store, Source, null, Source.AuthorizationIdentity);
     }
 
@@ -298,11 +298,11 @@ public sealed class Engine : ITaskWorkspace, IDisposable
         if (JsonHelper.Now - lastPoll >= 2)
         {
             lastPoll = JsonHelper.Now;
-            var extra = Source.Poll(settings);
-            if (extra is not null)
+            var tasks = Source.Poll(settings);
+            if (tasks is not null)
             {
-                if (Reminders.Configured) Reminders.UpdateTasks(extra);
-                else Store.Observe(extra);
+                if (Reminders.Configured) Reminders.UpdateTasks(tasks);
+                else Store.Observe(tasks);
             }
         }
         var mode = JsonHelper.GetString(settings, "presence_mode");
