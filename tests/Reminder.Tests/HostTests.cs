@@ -28,7 +28,7 @@ public sealed class HostTests : IDisposable
     private static IEnumerable<JsonObject> Events(Store store) => store.Snapshot()["events"]!.AsArray().OfType<JsonObject>();
     private static string Of(Store store, string id, string key) => J.S(Events(store).Single(x => J.S(x, "id") == id), key);
 
-    [Fact] // H1
+    [Fact]
     public void HookWithHostDownIsQueuedAndTakenInOnNextTick()
     {
         using (var hook = Host("--hook"))
@@ -47,7 +47,7 @@ public sealed class HostTests : IDisposable
         Assert.Equal("input", J.S(Assert.Single(engine.Store.Receipts("s-1")), "normalized_kind"));
     }
 
-    [Fact] // H2
+    [Fact]
     public void InstallAndRemoveHooksKeepForeignHooks()
     {
         Directory.CreateDirectory(Home);
@@ -73,7 +73,7 @@ public sealed class HostTests : IDisposable
         Assert.Equal("""{"hooks":{"Stop":{"not":"a list"}}}""", File.ReadAllText(path));
     }
 
-    [Fact] // H3
+    [Fact]
     public void EngineRoutesReminderToPhoneWhenAwayAndAckStopsIt()
     {
         using var engine = new Engine(Data);
@@ -87,7 +87,7 @@ public sealed class HostTests : IDisposable
         Assert.DoesNotContain(engine.Store.ClaimRouted("away"), x => J.S(x, "id") == id);
     }
 
-    [Fact] // H4
+    [Fact]
     public void CodexSessionsShowTheirStatusAndMovingOnRaisesReminders()
     {
         CodexStub.Init(Home);
@@ -104,7 +104,7 @@ public sealed class HostTests : IDisposable
         Assert.True(Completed());
     }
 
-    [Fact] // H8
+    [Fact]
     public async Task PrepareUpdateBlocksOnActiveReminderThenBacksUp()
     {
         CodexStub.Init(Home);
@@ -140,7 +140,7 @@ public sealed class HostTests : IDisposable
         finally { host.Kill(true); host.WaitForExit(); }
     }
 
-    [Fact] // H10
+    [Fact]
     public void DueReminderReachesTheDesktopOnce()
     {
         var culture = CultureInfo.CurrentCulture;
