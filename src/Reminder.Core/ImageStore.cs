@@ -10,7 +10,7 @@ public sealed class ImageStore
 {
     public const int MaximumBytes=10*1024*1024;
     readonly object gate=new();
-    readonly Dictionary<string,(string Source,ImageAsset Asset)> bySource=new();
+    readonly Dictionary<string,(string Id,ImageAsset Asset)> bySource=new();
     readonly Dictionary<string,ImageAsset> byId=new();
     long cachedBytes;
     public ImageAsset? Get(string id){lock(gate)return byId.GetValueOrDefault(id);}
@@ -21,7 +21,7 @@ public sealed class ImageStore
         if(bytes==null||Mime(bytes)is not{} mime)return null;
         lock(gate)
         {
-            if(bySource.TryGetValue(key,out var cached))return "/media/image/"+cached.Source;
+            if(bySource.TryGetValue(key,out var cached))return "/media/image/"+cached.Id;
             while(cachedBytes+bytes.Length>MaximumBytes*4&&bySource.Count>0)
             {
                 var (oldKey,(oldId,oldAsset))=bySource.First();
