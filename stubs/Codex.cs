@@ -7,7 +7,7 @@ using Reminder.Core;
 
 static class CodexStub
 {
-    public const string TestThread = "01a1621d-abfd-7df2-a14f-d6ed59169369";
+    public const string TestThread = DesktopBridgeClient.TestThread;
     public const string Account = "acct-local-1";
     static readonly byte[] Png = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGNwaDgARAwQCgAoDgYBQzpj2gAAAABJRU5ErkJggg==");
