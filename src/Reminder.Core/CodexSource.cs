@@ -11,8 +11,8 @@ public sealed class CodexSource
   var creator=JsonHelper.GetString(row,"creator_account_id");if(string.IsNullOrWhiteSpace(creator))throw new ArgumentException("来源账号未知，保持只读");string label;lock(sync)label=JsonHelper.GetString(aliases,creator,"来源账号");
   return new(){["thread_id"]=id,["source_key"]=SourceKey,["account_key"]=NativeConversationAccess.Key(SourceKey+":"+creator),["account_label"]=label,["identity_kind"]="local_creator_account"};
  }
- public CodexSource(string dataDir,string? home=null){this.dataDir=dataDir;homePath=home??Paths.CodexHome;aliases=ReadAliases(this.dataDir);Images=new();Control=new(this.dataDir);}
- public ImageStore Images{get;}public DesktopQueue Control{get;}
+ public CodexSource(string dataDir,string? home=null){this.dataDir=dataDir;homePath=home??Paths.CodexHome;aliases=ReadAliases(this.dataDir);Images=new();Queue=new(this.dataDir);}
+ public ImageStore Images{get;}public DesktopQueue Queue{get;}
  private static JsonObject ReadAliases(string directory)
  {
   try{return JsonNode.Parse(File.ReadAllText(Path.Combine(directory,"codex_source.json")))as JsonObject??new();}
@@ -38,7 +38,7 @@ public sealed class CodexSource
   return null;
  }
  public Task<JsonObject> Send(string id,string text,CancellationToken token=default)
- {lock(sync){var row=tasks.FirstOrDefault(t=>JsonHelper.GetString(t,"id")==id);if(row==null||JsonHelper.GetString(row,"status")=="waiting")throw new ArgumentException("会话不可发送或正在等待结构化回答，请在 Codex 处理");}return Control.Send(id,text,token);}
+ {lock(sync){var row=tasks.FirstOrDefault(t=>JsonHelper.GetString(t,"id")==id);if(row==null||JsonHelper.GetString(row,"status")=="waiting")throw new ArgumentException("会话不可发送或正在等待结构化回答，请在 Codex 处理");}return Queue.Send(id,text,token);}
  public static JsonObject? ViewItem(JsonNode item,double ordinal,string turn)
  {
   string Clean(string key,int limit=12000)=>JsonHelper.Clean(JsonHelper.GetString(item,key),limit);
@@ -63,7 +63,7 @@ public sealed class CodexSource
     string Text(string type,string order){var item=Store.Query(db,$"SELECT item_json FROM thread_items WHERE thread_id=$0 AND item_type=$1 ORDER BY rollout_ordinal {order} LIMIT 1",id,type).FirstOrDefault();try{return JsonHelper.Clean(item!=null&&JsonNode.Parse(JsonHelper.GetString(item,"item_json"))is{} node?JsonHelper.GetString(ViewItem(node,0,""),"text"):"",300);}catch(JsonException){return "";}}
     var turnId=JsonHelper.GetString(turn,"turn_id");var waiting=JsonHelper.GetString(turn,"status")=="inProgress"?Waiting(db,id,turnId):null;var brief=Text("userMessage","ASC");string account;lock(sync)account=JsonHelper.GetString(aliases,creator,JsonHelper.GetString(settings,"account_label"));
     list.Add(new(){["id"]=id,["title"]=JsonHelper.Clean(JsonHelper.GetString(row,"title")is{Length:>0}title?title:brief,160),["machine"]=JsonHelper.GetString(settings,"machine_name"),["account"]=account,["source_key"]=source,["account_key"]=creator==""?"":NativeConversationAccess.Key(source+":"+creator),["project"]=JsonHelper.Clean(JsonHelper.GetString(row,"cwd").Replace('\\','/').TrimEnd('/').Split('/').Last(),120),["brief"]=brief,["preview"]=Text("agentMessage","DESC"),
-     ["status"]=JsonHelper.GetString(turn,"status")switch{"inProgress"=>waiting==null?"running":"waiting",var s when s is"completed"or"failed"or"interrupted"=>s,_=>"unknown"},["turn_id"]=turnId,["started_at"]=JsonHelper.GetNumber(turn,"started_at",JsonHelper.GetNumber(row,"created_at")),["updated_at"]=JsonHelper.GetNumber(row,"updated_at"),["waiting"]=waiting,["capabilities"]=new JsonObject{["send"]=Control.CanSend(id)}});
+     ["status"]=JsonHelper.GetString(turn,"status")switch{"inProgress"=>waiting==null?"running":"waiting",var s when s is"completed"or"failed"or"interrupted"=>s,_=>"unknown"},["turn_id"]=turnId,["started_at"]=JsonHelper.GetNumber(turn,"started_at",JsonHelper.GetNumber(row,"created_at")),["updated_at"]=JsonHelper.GetNumber(row,"updated_at"),["waiting"]=waiting,["capabilities"]=new JsonObject{["send"]=Queue.CanSend(id)}});
    }
    lock(sync){tasks=list;health["available"]=true;health["last_sync_at"]=JsonHelper.Now;health.Remove("reason");}
    return list;

@@ -141,7 +141,7 @@ public sealed class Engine : ITaskWorkspace, IDisposable
                     throw new ArgumentException("原生连接未就绪或原会话仍在执行/等待处理");
                 return;
             }
-            if (!Source.Control.CanSend(id))
+            if (!Source.Queue.CanSend(id))
                 throw new ArgumentException("此会话尚未验证桌面队列接入");
             var pending = Bridge.Snapshot(id)["pending"] as JsonArray;
             if (pending?.Count > 0) throw new ArgumentException("原会话正在等待结构化回答或审批，请处理原请求");

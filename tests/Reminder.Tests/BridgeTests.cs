@@ -79,8 +79,8 @@ public class BridgeTests
     public async Task BridgeControlsOnlyItsSessionAndReportsOutages()
     {
         using var s = new Setup(18253);
-        Assert.True(s.Engine.Source.Control.CanSend(Thread));
-        Assert.False(s.Engine.Source.Control.CanSend(Waiting));
+        Assert.True(s.Engine.Source.Queue.CanSend(Thread));
+        Assert.False(s.Engine.Source.Queue.CanSend(Waiting));
         await s.Engine.PollControl(default);
         Assert.True(J.B(s.Engine.Bridge.Snapshot(Thread), "ready"));
         var other = s.Engine.Bridge.Snapshot(Waiting);
