@@ -54,11 +54,12 @@ public sealed class DesktopTests : IDisposable
 
     public void Dispose()
     {
-        if (host is { HasExited: false }) host.Kill();
+        if (host is { HasExited: false }) { host.Kill(); host.WaitForExit(); }
         Directory.Delete(data, true);
     }
 
-    // The host program on port 18650, as the desktop finds it running; a client of the test's own.
+    // The host program on port 18650, as the desktop finds it running; a client of the test's own. It waits on the
+    // host's health and not EnsureHost, which would start a second host while this one is still coming up.
     private async Task<LocalClient> Host()
     {
         J.WriteAtomic(Path.Combine(data, "connection.json"), new JsonObject { ["url"] = "http://127.0.0.1:18650", ["token"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)) });
@@ -69,7 +70,7 @@ public sealed class DesktopTests : IDisposable
         var client = new LocalClient(false);
         for (var end = J.Now + 20; ; await Task.Delay(200))
         {
-            try { await client.EnsureHost(); return client; }
+            try { await client.Call("/api/health"); return client; }
             catch when (J.Now < end) { }
         }
     }
